@@ -672,6 +672,62 @@ public sealed partial class OnlineMultiplayerService : MonoBehaviour
         }
     }
 
+    private async Task BeginMatchStartAsync()
+    {
+        var sessionVersion = lobbySessionVersion;
+        // One relay connection for each guest; the host runs the server on the allocation itself.
+        var allocation = await RelayService.Instance.CreateAllocationAsync(MaxPlayers - 1);
+        var relayJoinCode = await RelayService.Instance.GetJoinCodeAsync(allocation.AllocationId);
+        if (sessionVersion != lobbySessionVersion || currentLobby == null)
+        {
+            return;
+        }
+
+        var networkManager = EnsureNetworkManager();
+        var transport = networkManager.GetComponent<UnityTransport>();
+        transport.SetRelayServerData(AllocationUtils.ToRelayServerData(allocation, "dtls"));
+
+        if (!networkManager.StartHost())
+        {
+            throw new InvalidOperationException("NetworkManager failed to start host.");
+        }
+
+        // The guests read the relay code and the start stamp from the lobby on their next poll.
+        var startAtUnixMs = GetCurrentUnixMs();
+        currentLobby = await LobbyService.Instance.UpdateLobbyAsync(currentLobby.Id, new UpdateLobbyOptions
+        {
+            Data = new Dictionary<string, DataObject>
+            {
+                [RoomStateKey] = new DataObject(
+                    DataObject.VisibilityOptions.Public,
+                    CountdownState),
+                [RelayJoinCodeKey] = new DataObject(
+                    DataObject.VisibilityOptions.Public,
+                    relayJoinCode),
+                [StartAtUnixMsKey] = new DataObject(
+                    DataObject.VisibilityOptions.Public,
+                    startAtUnixMs.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            }
+        });
+
+        // The host's countdown runs from the moment it wrote the stamp.
+        SetLocalStartCountdown(currentLobby.Id, startAtUnixMs, Time.unscaledTime + StartCountdownSeconds);
+        ApplyLobbySnapshot(currentLobby);
+
+        OnlineMatchRuntime.HasPendingOnlineMatch = true;
+        OnlineMatchRuntime.IsHost = true;
+        OnlineMatchRuntime.LobbyId = currentLobby.Id;
+        OnlineMatchRuntime.RoomCode = snapshot.RoomCode;
+        OnlineMatchRuntime.RoundCount = snapshot.RoundCount;
+        OnlineMatchRuntime.IsDebugLoadoutEnabled = snapshot.IsDebugLoadoutEnabled;
+        OnlineMatchRuntime.SetPlayers(
+            snapshot.Players.Select(player => new OnlineMatchRuntime.PlayerInfo(
+                player.PlayerId,
+                player.DisplayName,
+                player.ColorIndex)),
+            AuthenticationService.Instance.PlayerId);
+    }
+
     private async Task RunBusyAsync(Func<Task> action)
     {
         // A call made while another is running is dropped, not queued. Callers such as
