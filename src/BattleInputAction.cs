@@ -1,0 +1,15 @@
+public enum BattleInputAction
+{
+    MoveLeft,
+    MoveRight,
+    JumpJet,
+    CannonLeft,
+    CannonRight,
+    Shield,
+    Fire,
+    PreviousWeapon,
+    NextWeapon,
+    ShotPowerDown,
+    ShotPowerUp,
+    TargetComp
+}

@@ -1,0 +1,7 @@
+public enum HiddenEquipmentKind
+{
+    WhiteHole,
+    BlackHole,
+    CardboardArmor,
+    TimeBombMySelf
+}
