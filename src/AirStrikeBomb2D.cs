@@ -61,7 +61,7 @@ public static class AirStrikeBomb2D
         // Reset runs before Configure so state from a previous rent cannot carry into this bomb's
         // settings.
         terrainProjectile.PrepareForReuse();
-        terrainProjectile.Configure(explosionRadius, baseOnProjectileLayer: true, owner);
+        terrainProjectile.Configure(explosionRadius, destroyOnTerrainHit: true, owner);
         terrainProjectile.ConfigureExplosionRadius(explosionRadius);
         terrainProjectile.ConfigureDamage(directHitDamage, blastDamage);
         terrainProjectile.SetImpactSmokeEnabled(true);

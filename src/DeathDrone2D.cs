@@ -6,7 +6,8 @@ using UnityEngine;
 /// crashes while firing at random until it hits something or falls below KillY.
 /// </summary>
 [DisallowMultipleComponent]
-[RequireComponent(typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(SpriteRenderer), typeof(TankHealth2D))]
+[RequireComponent(typeof(Rigidbody2D), typeof(CircleCollider2D), typeof(SpriteRenderer))]
+[RequireComponent(typeof(TankHealth2D))]
 public sealed class DeathDrone2D : MonoBehaviour
 {
     const int MaxHp = 30;

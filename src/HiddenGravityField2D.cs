@@ -113,7 +113,7 @@ public sealed class HiddenGravityField2D : MonoBehaviour
             SupplyMoneyDrop2D drop = collider.GetComponentInParent<SupplyMoneyDrop2D>();
             if (drop != null)
             {
-                drop.ApplyHiddenFieldVelocity(away * ItemForce * forceMultiplier, gravityField: false);
+                drop.ApplyHiddenFieldVelocity(away * ItemForce * forceMultiplier, showParachute: false);
             }
 
             HiddenEquipmentDrop2D hiddenEquipment = collider.GetComponentInParent<HiddenEquipmentDrop2D>();

@@ -176,7 +176,7 @@ public class MarvProjectile2D : MonoBehaviour
         // object between the first assignment and this one.
         childBody.simulated = true;
         childBody.linearVelocity = velocity;
-        projectile.Configure(childCraterRadius, hasBlastRadius: true, ownerTank);
+        projectile.Configure(childCraterRadius, destroyOnTerrainHit: true, ownerTank);
         projectile.ConfigureDamage(directHitDamage, blastDamage);
         // Children take consecutive sync ids starting at firstChildSyncId, so peers can match each
         // one by its index.
