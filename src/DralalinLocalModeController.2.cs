@@ -59,6 +59,11 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
     private void EnterOnlineMatchPhase()
     {
+        if (onlineBattleSession == null && NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening)
+        {
+            onlineBattleSession = gameObject.AddComponent<OnlineBattleSession>();
+        }
+
         ResetMatchState();
         // The online round count is clamped to 1–50, the same range as the setup menu.
         totalRounds = Mathf.Clamp(OnlineMatchRuntime.RoundCount, 1, 50);
@@ -523,7 +528,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             UnityEngine.Random.InitState(BuildOnlineTerrainSeed() ^ UfoEventSeedSalt);
         }
 
-        roundUfoEventKind = UnityEngine.Random.Range(0, 3);
+        roundUfoEventKind = UnityEngine.Random.Range(0, 4);
         roundUfoSatelliteEntryX = UnityEngine.Random.Range(-5.5f, BattleRepeatRoundDropStartY);
 
         if (onlineMatchMode)

@@ -4,7 +4,6 @@ using UnityEngine;
 using Unity.Netcode;
 using System.Linq;
 using UnityEngine.InputSystem;
-using TankBattle;
 using UnityCamera = UnityEngine.Camera;
 
 public sealed partial class DralalinLocalModeController : MonoBehaviour

@@ -417,12 +417,12 @@ public sealed class UfoEvent2D : MonoBehaviour
         }
 
         // After four projectile hits during any capture phase, the saucer explodes and frees the
-        // participant with stun and a weapon drop. The id is cleared first so that OnDestroy does
-        // not release the participant a second time.
+        // participant upright on a hover coil slow fall. The id is cleared first so that OnDestroy
+        // does not release the participant a second time.
         if (captureHitCount >= CaptureBreakHits)
         {
             TankExplosionEffect2D.Spawn(transform.position, 0.55f);
-            controller.ReleaseUfoCapturedParticipant(capturedParticipantId, applyStun: true, dropWeapon: true);
+            controller.ReleaseUfoCapturedParticipant(capturedParticipantId, faceUp: true, grantHoverCoil: true);
             capturedParticipantId = string.Empty;
             Destroy(gameObject);
         }
