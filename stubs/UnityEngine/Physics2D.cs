@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public static partial class Physics2D
     {
-        private const float CellSize = 1f;
+        private const float CellWidth = 1f, CellHeight = 0.25f;
         private const float Skin = 0.002f;
         private const float ContactSkin = 0.01f;
         internal static int bodyVersion;
@@ -17,14 +17,16 @@ namespace UnityEngine
         private static readonly List<Collider2D> found = new List<Collider2D>();
         private static readonly List<RaycastHit2D> hits = new List<RaycastHit2D>();
         private static readonly List<Collider2D> overlaps = new List<Collider2D>();
-        private static readonly List<(float enter, Collider2D other)> ordered = new List<(float, Collider2D)>();
+        private static readonly List<Collider2D> candidates = new List<Collider2D>();
+        private static readonly List<(float enter, List<Collider2D> list)> cells = new List<(float, List<Collider2D>)>();
+        private static readonly Shape2D cellBox = new Shape2D();
         private static readonly HashSet<long> ignoredPairs = new HashSet<long>();
         private static readonly Shape2D probe = new Shape2D();
         private static int stamp;
         private static readonly Dictionary<Transform, (Vector2 o, Vector2 ax, Vector2 ay)> affineMemo = new Dictionary<Transform, (Vector2, Vector2, Vector2)>();
         private static bool affineMemoActive;
 
-        public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
+        public static Vector2 gravity { get; } = new Vector2(0f, -9.81f);
 
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore)
         {
@@ -114,26 +116,65 @@ namespace UnityEngine
             Vector2 dir = direction / length;
             float reach = Math.Clamp(distance, 0f, 1e5f);
             Rigidbody2D selfBody = self != null ? self.body : null;
-            Gather(Math.Min(shape.minX, shape.minX + dir.x * reach), Math.Min(shape.minY, shape.minY + dir.y * reach),
-                Math.Max(shape.maxX, shape.maxX + dir.x * reach), Math.Max(shape.maxY, shape.maxY + dir.y * reach));
-            ordered.Clear();
-            foreach (Collider2D other in found)
+            float minX = Math.Min(shape.minX, shape.minX + dir.x * reach), minY = Math.Min(shape.minY, shape.minY + dir.y * reach);
+            float maxX = Math.Max(shape.maxX, shape.maxX + dir.x * reach), maxY = Math.Max(shape.maxY, shape.maxY + dir.y * reach);
+            int x0 = CellX(minX), y0 = CellY(minY), x1 = CellX(maxX), y1 = CellY(maxY);
+            if ((long)(x1 - x0 + 1) * (y1 - y0 + 1) > 4096)
             {
-                if (other == self || (selfBody != null && other.body == selfBody)) continue;
-                float enter = SweptBoxEnter(shape, dir, reach, other.shape);
-                if (enter <= reach) ordered.Add((enter, other));
+                Gather(minX, minY, maxX, maxY);
+                candidates.Clear();
+                candidates.AddRange(found);
             }
-            ordered.Sort((x, y) => x.enter.CompareTo(y.enter));
-            foreach ((float enter, Collider2D other) in ordered)
+            else
             {
-                if (hits.Count >= limit && enter > hits[limit - 1].distance) break;
+                // The cells along the cast, nearest first, so the search can stop once nothing nearer is left.
+                cells.Clear();
+                Shape2D box = cellBox;
+                for (int x = x0; x <= x1; x++)
+                {
+                    for (int y = y0; y <= y1; y++)
+                    {
+                        if (!grid.TryGetValue(CellKey(x, y), out List<Collider2D> list) || list.Count == 0) continue;
+                        box.minX = x * CellWidth; box.maxX = box.minX + CellWidth; box.minY = y * CellHeight; box.maxY = box.minY + CellHeight;
+                        float enter = SweptBoxEnter(shape, dir, reach, box);
+                        if (enter <= reach) cells.Add((enter, list));
+                    }
+                }
+                cells.Sort((a, b) => a.enter.CompareTo(b.enter));
+                cells.Add((0f, bigColliders));
+                stamp++;
+                candidates.Clear();
+                foreach ((float cellEnter, List<Collider2D> list) in cells)
+                {
+                    if (hits.Count >= limit && cellEnter > hits[limit - 1].distance && list != bigColliders) continue;
+                    foreach (Collider2D other in list)
+                    {
+                        if (other.stamp == stamp) continue;
+                        other.stamp = stamp;
+                        if (other.Live) candidates.Add(other);
+                    }
+                    TestCast(shape, self, selfBody, dir, reach, limit);
+                }
+                return hits;
+            }
+            TestCast(shape, self, selfBody, dir, reach, limit);
+            return hits;
+        }
+
+        private static void TestCast(Shape2D shape, Collider2D self, Rigidbody2D selfBody, Vector2 dir, float reach, int limit)
+        {
+            for (int i = 0; i < candidates.Count; i++)
+            {
+                Collider2D other = candidates[i];
+                float enter = other == self || (selfBody != null && other.body == selfBody) ? float.MaxValue : SweptBoxEnter(shape, dir, reach, other.shape);
+                if (enter > reach || (hits.Count >= limit && enter > hits[limit - 1].distance)) continue;
                 if (!Sweep(shape, dir, reach, other.shape, true, out float t, out Vector2 normal, out Vector2 point)) continue;
                 int at = hits.Count;
                 while (at > 0 && hits[at - 1].distance > t) at--;
                 hits.Insert(at, new RaycastHit2D { collider = other, point = point, normal = normal, distance = t });
                 if (hits.Count > limit) hits.RemoveAt(limit);
             }
-            return hits;
+            candidates.Clear();
         }
 
         /// <summary>Where the moving bounds of a first meet the bounds of b: a lower bound for the shapes' own contact.</summary>
@@ -258,7 +299,7 @@ namespace UnityEngine
             if (body != null && !body.attached.Contains(collider)) body.attached.Add(collider);
             if (!changed && collider.inGrid) return;
             Shape2D s = collider.shape;
-            int x0 = Cell(s.minX), y0 = Cell(s.minY), x1 = Cell(s.maxX), y1 = Cell(s.maxY);
+            int x0 = CellX(s.minX), y0 = CellY(s.minY), x1 = CellX(s.maxX), y1 = CellY(s.maxY);
             if (collider.inGrid && x0 == collider.cellX0 && y0 == collider.cellY0 && x1 == collider.cellX1 && y1 == collider.cellY1) return;
             Unlink(collider);
             collider.cellX0 = x0; collider.cellY0 = y0; collider.cellX1 = x1; collider.cellY1 = y1;
@@ -301,7 +342,7 @@ namespace UnityEngine
         {
             found.Clear();
             stamp++;
-            int x0 = Cell(minX), y0 = Cell(minY), x1 = Cell(maxX), y1 = Cell(maxY);
+            int x0 = CellX(minX), y0 = CellY(minY), x1 = CellX(maxX), y1 = CellY(maxY);
             if ((long)(x1 - x0 + 1) * (y1 - y0 + 1) > 4096)
             {
                 foreach (Collider2D collider in colliders) Consider(collider, minX, minY, maxX, maxY);
@@ -327,7 +368,8 @@ namespace UnityEngine
             found.Add(collider);
         }
 
-        private static int Cell(float value) => (int)Math.Floor(Math.Clamp(value, -1e6f, 1e6f) / CellSize);
+        private static int CellX(float value) => (int)Math.Floor(Math.Clamp(value, -1e6f, 1e6f) / CellWidth);
+        private static int CellY(float value) => (int)Math.Floor(Math.Clamp(value, -1e6f, 1e6f) / CellHeight);
         private static long CellKey(int x, int y) => ((long)x << 32) ^ (uint)y;
         private static long PairKey(Collider2D a, Collider2D b) => a.id < b.id ? ((long)a.id << 32) | (uint)b.id : ((long)b.id << 32) | (uint)a.id;
     }

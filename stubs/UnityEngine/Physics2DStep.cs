@@ -49,7 +49,6 @@ namespace UnityEngine
             body.force = Vector2.zero;
             RigidbodyConstraints2D constraints = body.constraints;
             if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) velocity.x = 0f;
-            if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) velocity.y = 0f;
             if ((constraints & RigidbodyConstraints2D.FreezeRotation) != 0) spin = 0f;
 
             Vector2 move = velocity * dt;

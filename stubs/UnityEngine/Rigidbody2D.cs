@@ -52,14 +52,7 @@ namespace UnityEngine
 
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
-            if (mode == ForceMode2D.Force)
-            {
-                this.force += force;
-            }
-            else
-            {
-                linearVelocity += force / Mathf.Max(0.0001f, mass);
-            }
+            this.force += force;
         }
 
         public void MoveRotation(float angle)
@@ -68,7 +61,7 @@ namespace UnityEngine
             hasRotationTarget = true;
         }
 
-        internal bool Moving => this != null && simulated && bodyType != RigidbodyType2D.Static && gameObject.activeInHierarchy;
+        internal bool Moving => this != null && simulated && gameObject.activeInHierarchy;
         internal bool Dynamic => bodyType == RigidbodyType2D.Dynamic && simulated;
     }
 }
