@@ -8,7 +8,7 @@ public static class UiInput
 {
     public static bool SubmitDown()
     {
-        return Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+        return Input.GetKeyDown(KeyCode.Return);
     }
 
     public static bool CancelDown()

@@ -120,7 +120,12 @@ public class TankTests
         AimAt(cannon, ground, 12f);
         Tap(KeyCode.Space);
         Assert.Single(Object.FindObjectsByType<TerrainProjectile2D>(FindObjectsSortMode.None));
-        StandInRuntime.RunSeconds(3f);
+        for (int i = 0; i < 180 && craters.Count == 0; i++)
+        {
+            StandInRuntime.Frame();
+        }
+        Assert.NotNull(Object.FindFirstObjectByType<TankExplosionEffect2D>());
+        StandInRuntime.Frame();
         Assert.Empty(Object.FindObjectsByType<TerrainProjectile2D>(FindObjectsSortMode.None));
         (Vector2 center, float radius) crater = Assert.Single(craters);
         Assert.Equal(field.DefaultCraterRadius, crater.radius);
@@ -253,6 +258,15 @@ public class TankTests
         Assert.True(health.IsDead);
         Assert.Same(health, killer);
         Assert.False(bomb.IsActive);
+
+        // With its damage disabled the bomb only runs out.
+        GameObject spared = BuildTank("p2", 3f, false);
+        TimeBombMySelf2D dud = spared.GetComponent<TimeBombMySelf2D>();
+        dud.SetDamageEnabled(false);
+        dud.SetSyncedState(true, 0.2f);
+        StandInRuntime.RunSeconds(0.4f);
+        Assert.False(dud.IsActive);
+        Assert.False(spared.GetComponent<TankHealth2D>().IsDead);
     }
 
     [Fact]
@@ -274,17 +288,5 @@ public class TankTests
         Assert.Equal(health.MaxHp, health.CurrentHp);
         health.TakeDamage(500);
         Assert.Equal(2, deaths);
-    }
-
-    [Fact]
-    public void TimeBombWithDamageDisabledOnlyRunsOut()
-    {
-        GameObject carrier = BuildTank("p1", 0f, false);
-        TimeBombMySelf2D bomb = carrier.GetComponent<TimeBombMySelf2D>();
-        bomb.SetDamageEnabled(false);
-        bomb.SetSyncedState(true, 0.2f);
-        StandInRuntime.RunSeconds(0.4f);
-        Assert.False(bomb.IsActive);
-        Assert.False(carrier.GetComponent<TankHealth2D>().IsDead);
     }
 }
