@@ -45,8 +45,12 @@ namespace Unity.Netcode
         private double startedAt;
         private double serverTimeOffset;
         private float timeSyncTimer;
+        private CustomMessagingManager customMessagingManager;
+
+        public const ulong ServerClientId = 0;
 
         public static NetworkManager Singleton { get; private set; }
+        public CustomMessagingManager CustomMessagingManager => customMessagingManager ??= new CustomMessagingManager(this);
         public NetworkConfig NetworkConfig { get; set; }
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
