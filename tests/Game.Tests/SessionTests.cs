@@ -148,23 +148,31 @@ public sealed class SessionTests : IDisposable
     public void OnlyTheAttackersPeerClaimsAndOnlyTheHostAppliesWithNoSessionTheCallerApplies()
     {
         StartMatch(gameIsHost: false);
+        Send("GameStart", new OnlineBattleSession.BattleEvent());
+        Assert.True(Until(() => Input(GuestId).HasLocalInput));
+        StandInRuntime.Hold(KeyCode.A, true);
+        StandInRuntime.RunSeconds(1.1f);
+        StandInRuntime.Hold(KeyCode.A, false);
+        StandInRuntime.Press(KeyCode.Space);
+        Assert.True(Until(() => heard.Any(h => h.Name == "Carve")));
+        OnlineBattleSession.BattleEvent carve = Heard<OnlineBattleSession.BattleEvent>("Carve").Single();
+        Vector2 crater = new Vector2(carve.x, carve.y - 0.15f);
+        DestructibleTerrain2D terrain = UnityEngine.Object.FindFirstObjectByType<DestructibleTerrain2D>();
+        Assert.Equal(GuestId, carve.participantId);
+        Assert.True(terrain.IsSolidAtWorldPoint(crater));
+
         TankHealth2D hostTank = Tank(HostId).GetComponent<TankHealth2D>();
         TankHealth2D guestTank = Tank(GuestId).GetComponent<TankHealth2D>();
-        DestructibleTerrain2D terrain = UnityEngine.Object.FindFirstObjectByType<DestructibleTerrain2D>();
-        Vector2 ground = Ground(terrain, 2f);
-
         Assert.True(OnlineBattleSession.TryReportProjectileDamage(GuestId, hostTank, 30, true));
         Assert.True(OnlineBattleSession.TryReportProjectileDamage(HostId, guestTank, 30));
-        Assert.True(OnlineBattleSession.TryReportProjectileTerrainCarve(GuestId, ground, 1f));
-        Assert.True(Until(() => heard.Any(h => h.Name == "Carve")));
-        Assert.Equal(new[] { HostId }, Heard<OnlineBattleSession.BattleEvent>("Damage").Select(d => d.targetId));
-        Assert.True(Heard<OnlineBattleSession.BattleEvent>("Damage").Single().flag);
+        Assert.True(Until(() => Heard<OnlineBattleSession.BattleEvent>("Damage").Any(d => d.targetId == HostId)));
+        Assert.True(Heard<OnlineBattleSession.BattleEvent>("Damage").Single(d => d.targetId == HostId).flag);
+        Assert.DoesNotContain(Heard<OnlineBattleSession.BattleEvent>("Damage"), d => d.participantId == HostId);
         Assert.Equal(100, hostTank.CurrentHp);
         Assert.Equal(100, guestTank.CurrentHp);
-        Assert.True(terrain.IsSolidAtWorldPoint(ground));
 
-        Send("Carve", new OnlineBattleSession.BattleEvent { x = ground.x, y = ground.y, radius = 1f });
-        Assert.True(Until(() => !terrain.IsSolidAtWorldPoint(ground)));
+        Send("Carve", carve);
+        Assert.True(Until(() => !terrain.IsSolidAtWorldPoint(crater)));
 
         Dispose();
         Scenes.Register();
