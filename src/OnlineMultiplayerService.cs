@@ -714,9 +714,14 @@ public sealed partial class OnlineMultiplayerService : MonoBehaviour
         SetLocalStartCountdown(currentLobby.Id, startAtUnixMs, Time.unscaledTime + StartCountdownSeconds);
         ApplyLobbySnapshot(currentLobby);
 
+        FillOnlineMatchRuntime(true);
+    }
+
+    private void FillOnlineMatchRuntime(bool isHost)
+    {
         OnlineMatchRuntime.HasPendingOnlineMatch = true;
-        OnlineMatchRuntime.IsHost = true;
-        OnlineMatchRuntime.LobbyId = currentLobby.Id;
+        OnlineMatchRuntime.IsHost = isHost;
+        OnlineMatchRuntime.LobbyId = currentLobby?.Id ?? string.Empty;
         OnlineMatchRuntime.RoomCode = snapshot.RoomCode;
         OnlineMatchRuntime.RoundCount = snapshot.RoundCount;
         OnlineMatchRuntime.IsDebugLoadoutEnabled = snapshot.IsDebugLoadoutEnabled;
@@ -976,18 +981,7 @@ public sealed partial class OnlineMultiplayerService : MonoBehaviour
 
             // The battle scene reads the match setup from OnlineMatchRuntime, so it must be filled
             // before the load.
-            OnlineMatchRuntime.HasPendingOnlineMatch = true;
-            OnlineMatchRuntime.IsHost = false;
-            OnlineMatchRuntime.LobbyId = currentLobby?.Id ?? string.Empty;
-            OnlineMatchRuntime.RoomCode = snapshot.RoomCode;
-            OnlineMatchRuntime.RoundCount = snapshot.RoundCount;
-            OnlineMatchRuntime.IsDebugLoadoutEnabled = snapshot.IsDebugLoadoutEnabled;
-            OnlineMatchRuntime.SetPlayers(
-                snapshot.Players.Select(player => new OnlineMatchRuntime.PlayerInfo(
-                    player.PlayerId,
-                    player.DisplayName,
-                    player.ColorIndex)),
-                AuthenticationService.Instance.PlayerId);
+            FillOnlineMatchRuntime(false);
 
             // The runtime was just filled, so it is cleared along with the client.
             if (sessionVersion != lobbySessionVersion || currentLobby == null)
