@@ -55,7 +55,8 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        public static string systemCopyBuffer { get; set; } = "";
+        // The system clipboard starts with the setting CLIPBOARD, so a player of the host can paste.
+        public static string systemCopyBuffer { get; set; } = System.Environment.GetEnvironmentVariable("CLIPBOARD") ?? "";
     }
 
     public static class GUI
