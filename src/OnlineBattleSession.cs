@@ -137,12 +137,7 @@ public sealed class OnlineBattleSession : MonoBehaviour
 
     public static bool TryReportProjectileTerrainCarve(string attackerParticipantId, Vector2 position, float radius)
     {
-        if (!Running)
-        {
-            return false;
-        }
-
-        return attackerParticipantId != LocalId || Claim(CarveMessage, new BattleEvent { participantId = attackerParticipantId, x = position.x, y = position.y, radius = radius });
+        return Running && (attackerParticipantId != LocalId || Claim(CarveMessage, new BattleEvent { participantId = attackerParticipantId, x = position.x, y = position.y, radius = radius }));
     }
 
     public static bool TryPublishProjectileState(string ownerParticipantId, int syncId, Vector2 position, Vector2 velocity, float rotationZ, bool active, bool explodedOnOwner, bool directHit)

@@ -1,5 +1,5 @@
-// Stand-in part of Netcode (Unity.Netcode): named messages carried by the NetworkManager stand-in's connection;
-// a FastBufferWriter/Reader holds a payload's bytes.
+// Stand-in part of Netcode (Unity.Netcode, and Unity.Collections' Allocator): named messages carried by the
+// NetworkManager stand-in's connection; a FastBufferWriter/Reader holds a payload's bytes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,13 +25,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager manager)
         {
             this.manager = manager;
-            manager.NamedMessageReceived += (sender, name, payload) =>
-            {
-                if (handlers.TryGetValue(name, out var handler))
-                {
-                    handler(sender, new FastBufferReader(payload));
-                }
-            };
         }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
@@ -42,6 +35,14 @@ namespace Unity.Netcode
         public void UnregisterNamedMessageHandler(string name)
         {
             handlers.Remove(name);
+        }
+
+        internal void Receive(ulong senderClientId, string name, byte[] payload)
+        {
+            if (handlers.TryGetValue(name, out var handler))
+            {
+                handler(senderClientId, new FastBufferReader(payload));
+            }
         }
 
         /// <summary>From the host to a client, or from a client to the host (NetworkManager.ServerClientId).</summary>

@@ -53,16 +53,13 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager => customMessagingManager ??= new CustomMessagingManager(this);
         public NetworkConfig NetworkConfig { get; set; }
         public bool IsListening { get; private set; }
-        public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public NetworkTime ServerTime => new NetworkTime(IsServer ? Time.realtimeSinceStartup - startedAt : Time.realtimeSinceStartup + serverTimeOffset);
+        public NetworkTime ServerTime => new NetworkTime(IsHost ? Time.realtimeSinceStartup - startedAt : Time.realtimeSinceStartup + serverTimeOffset);
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
-        /// <summary>Named messages as they arrive (sender client id, name, payload), raised on the frame loop.</summary>
-        internal event Action<ulong, string, byte[]> NamedMessageReceived;
         internal ICollection<ulong> ConnectedClientIds => clients.Keys;
 
         private void Awake()
@@ -100,7 +97,7 @@ namespace Unity.Netcode
             var listening = listener;
             var acceptSession = session;
             new Thread(() => AcceptLoop(listening, acceptSession)) { IsBackground = true, Name = "Netcode stand-in accept" }.Start();
-            IsListening = IsServer = IsHost = IsConnectedClient = true;
+            IsListening = IsHost = IsConnectedClient = true;
             LocalClientId = 0;
             startedAt = Time.realtimeSinceStartup;
             OnClientConnectedCallback?.Invoke(LocalClientId);
@@ -137,7 +134,7 @@ namespace Unity.Netcode
         public void Shutdown(bool discardMessageQueue = false)
         {
             session += 1;
-            IsListening = IsServer = IsHost = IsConnectedClient = false;
+            IsListening = IsHost = IsConnectedClient = false;
             LocalClientId = 0;
             listener?.Stop();
             listener = null;
@@ -162,7 +159,7 @@ namespace Unity.Netcode
                 writer.Write(payload);
             }
 
-            if (IsServer)
+            if (IsHost)
             {
                 if (clients.TryGetValue(clientId, out var connection))
                 {
@@ -177,7 +174,7 @@ namespace Unity.Netcode
 
         private void Update()
         {
-            if (IsServer)
+            if (IsHost)
             {
                 timeSyncTimer += Time.unscaledDeltaTime;
                 if (timeSyncTimer >= TimeSyncInterval)
@@ -293,7 +290,7 @@ namespace Unity.Netcode
         {
             using var reader = new BinaryReader(new MemoryStream(body));
             var name = reader.ReadString();
-            NamedMessageReceived?.Invoke(senderClientId, name, reader.ReadBytes(body.Length));
+            customMessagingManager?.Receive(senderClientId, name, reader.ReadBytes(body.Length));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace UnityEngine
 
         public static string ToJson(object obj)
         {
-            return obj == null ? string.Empty : JsonSerializer.Serialize(obj, obj.GetType(), Options);
+            return JsonSerializer.Serialize(obj, obj.GetType(), Options);
         }
 
         public static T FromJson<T>(string json)
