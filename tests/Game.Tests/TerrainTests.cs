@@ -92,6 +92,8 @@ public class TerrainTests
         DestructibleTerrain2D terrain = LoadField();
         Transform cameraTransform = Camera.main.transform;
         float cameraY = cameraTransform.position.y;
+        // A round with no supply plane or UFO, whose crates or blasts could move the ground.
+        Random.InitState(3);
         StandInRuntime.Press(KeyCode.Return);
         StandInRuntime.Frame();
         float start = Time.time;
