@@ -348,6 +348,8 @@ public sealed class PlayerCannon2D : MonoBehaviour
             return;
         }
 
+        // The owner's peer spends the shot's ammo there; this copy of the cannon spends it too.
+        SpendAmmo(weapon);
         SpawnShot(weapon, projectileSyncId, spawnPosition, velocity);
     }
 

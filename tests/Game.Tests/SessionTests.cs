@@ -189,8 +189,10 @@ public sealed class SessionTests : IDisposable
         OnlineMatchRuntime.IsDebugLoadoutEnabled = true;
         StartMatch(gameIsHost: true);
         PassBlackScreen();
+        int nukes = LastState(GuestId).nukeAmmo;
+        Send("Shot", new OnlineBattleSession.ProjectileEvent { ownerId = GuestId, weapon = (int)PlayerCannon2D.WeaponType.Nuke, y = 30f, velocityY = 5f });
         Send("Damage", new OnlineBattleSession.BattleEvent { participantId = HostId, targetId = GuestId, value = 25, flag = true });
-        Assert.True(Until(() => LastState(GuestId).hp == 75));
+        Assert.True(Until(() => LastState(GuestId).hp == 75 && LastState(GuestId).nukeAmmo == nukes - 1));
         string state = heard.Last(h => h.Name == "State").Json;
         PhaseState phase = LastPhase();
         phase.phase = 2;
@@ -205,6 +207,8 @@ public sealed class SessionTests : IDisposable
         Assert.True(Until(() => Get(controller, "phase").ToString() == "Result"));
         Assert.Equal(75, Tank(GuestId).GetComponent<TankHealth2D>().CurrentHp);
         NetworkState[] states = controller.CaptureNetworkStates();
+        Send("State", state);
+        Assert.True(Until(() => controller.CaptureNetworkStates().Single(s => s.id == GuestId).nukeAmmo == nukes - 1));
         Assert.Equal(510, states.Single(s => s.id == HostId).money);
         Assert.Equal(1, states.Single(s => s.id == HostId).normalProjectileDirectHits);
     }
