@@ -472,17 +472,12 @@ public sealed class UfoEvent2D : MonoBehaviour
         // This call repeats every beam frame, and its result is ignored. The beam keeps pulling
         // even if starting the capture fails.
         controller.TryBeginUfoCapture(capturedParticipantId);
-        if (controller.TryGetUfoParticipantPosition(capturedParticipantId, out var livePosition))
-        {
-            abductionTargetPosition = livePosition;
-        }
-
         transform.position = TargetHoverPosition(abductionTargetPosition) + Vector2.up * (Mathf.Sin(stateTimer * 12f) * 0.025f);
         var t = Mathf.Clamp01(stateTimer / LeaderAbductionBeamDuration);
         var beamTarget = Vector2.Lerp(abductionTargetPosition, (Vector2)transform.position + Vector2.down * 0.12f, Mathf.SmoothStep(0f, 1f, t));
         DrawAbductionBeam(transform.position, beamTarget, t);
-        // The participant is carried along the beam. beamTarget moves from the participant to 0.12
-        // below the saucer as t goes from 0 to 1.
+        // The participant is carried along the beam. beamTarget moves from where the participant
+        // stood when the beam began to 0.12 below the saucer as t goes from 0 to 1.
         controller.MoveUfoAbductedParticipant(capturedParticipantId, beamTarget);
 
         if (t >= 1f)

@@ -366,6 +366,21 @@ public class MatchTests
 
         Tap(KeyCode.Space);
         Object.FindFirstObjectByType<TerrainProjectile2D>().transform.position = ufo.transform.position;
+        GameObject tank = (GameObject)Get(player, "Actor");
+        while (Get(ufo, "abductionPhase").ToString() != "Attach")
+        {
+            StandInRuntime.Frame();
+        }
+
+        // The beam lifts the leader from where it stood into a saucer that holds its hover.
+        Vector2 hover = ufo.transform.position;
+        while (Get(ufo, "abductionPhase").ToString() == "Attach")
+        {
+            StandInRuntime.Frame();
+            Assert.InRange(Vector2.Distance(hover, ufo.transform.position), 0f, 0.06f);
+        }
+
+        Assert.InRange(ufo.transform.position.y - tank.transform.position.y, 0.1f, 0.14f);
         for (int frame = 0; frame < 900 && Phase(controller) == "Battle"; frame++)
         {
             StandInRuntime.Frame();
