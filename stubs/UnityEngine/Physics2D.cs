@@ -170,8 +170,8 @@ namespace UnityEngine
                 if (enter > reach || (hits.Count >= limit && enter > hits[limit - 1].distance)) continue;
                 if (!Sweep(shape, dir, reach, other.shape, true, out float t, out Vector2 normal, out Vector2 point)) continue;
                 int at = hits.Count;
-                while (at > 0 && hits[at - 1].distance > t) at--;
-                hits.Insert(at, new RaycastHit2D { collider = other, point = point, normal = normal, distance = t });
+                while (at > 0 && hits[at - 1].order > t) at--;
+                hits.Insert(at, new RaycastHit2D { collider = other, point = point, normal = normal, distance = Math.Max(0f, t), order = t });
                 if (hits.Count > limit) hits.RemoveAt(limit);
             }
             candidates.Clear();

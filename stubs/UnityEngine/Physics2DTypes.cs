@@ -20,6 +20,7 @@ namespace UnityEngine
         public Vector2 point;
         public Vector2 normal;
         public float distance;
+        internal float order;
     }
 
     public struct ColliderDistance2D

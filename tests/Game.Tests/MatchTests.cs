@@ -10,11 +10,11 @@ public class MatchTests
     private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     private const int Seed = 7;
 
-    private static DralalinLocalModeController LoadMatch()
+    private static DralalinLocalModeController LoadMatch(int seed = Seed)
     {
         StandInRuntime.Reset();
         OnlineMatchRuntime.Reset();
-        Random.InitState(Seed);
+        Random.InitState(seed);
         Scenes.Register();
         SceneManager.LoadScene("Dralalin");
         StandInRuntime.Frame();
@@ -125,7 +125,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void ThePlayerDropsOnItsSlotFiresEveryWeaponShieldsAimsDrivesAndJets()
+    public void ThePlayerDropsOnItsSlotFiresEveryWeaponShieldsAimsAndJets()
     {
         DralalinLocalModeController controller = StartRound(1, 5, 6, 7, 8, 9);
         object player = Player(controller);
@@ -169,13 +169,8 @@ public class MatchTests
 
         Hold(KeyCode.S, 0.3f);
         Assert.True(shield.ShieldEnergy < shield.MaxShieldEnergy);
-        // The field's valleys hold a tank, so driving and the jet are tried on flattened ground.
-        Object.FindFirstObjectByType<DestructibleTerrain2D>().FlattenToBottomNow();
         StandInRuntime.RunSeconds(2.5f);
         Vector3 start = tank.transform.position;
-        Hold(KeyCode.RightArrow, 0.5f);
-        Assert.True(tank.transform.position.x > start.x + 0.4f, $"drive {start} {tank.transform.position}");
-        start = tank.transform.position;
         float highest = start.y;
         StandInRuntime.Hold(KeyCode.UpArrow, true);
         for (int frame = 0; frame < 30; frame++)
@@ -186,6 +181,19 @@ public class MatchTests
         StandInRuntime.Hold(KeyCode.UpArrow, false);
         Assert.True(highest > start.y + 0.02f, $"jet {start} {highest}");
         Assert.True(tank.GetComponent<PlayerFieldMover2D>().JetEnergy < tank.GetComponent<PlayerFieldMover2D>().MaxJetEnergy);
+    }
+
+    [Fact]
+    public void TheTankDrivesOverTheGeneratedGroundFromWhereTheDropLeftItToTheFieldsEdge()
+    {
+        LoadMatch(20);
+        Tap(KeyCode.Return);
+        GameObject tank = (GameObject)Get(Player(Object.FindFirstObjectByType<DralalinLocalModeController>()), "Actor");
+        StandInRuntime.RunSeconds(4f);
+        Assert.Equal(-3.5f, tank.transform.position.x, 0.1f);
+
+        Hold(KeyCode.LeftArrow, 14f);
+        Assert.Equal(-8.7f, tank.transform.position.x, 0.01f);
     }
 
     // The HUD lines of the local tank that show its ammo and energy.
