@@ -114,25 +114,100 @@ public sealed class PlayerCannon2D : MonoBehaviour
 
     private string OwnerId => inputAuthority != null ? inputAuthority.ParticipantId : "";
 
-    public void SetAimAngle(float angle) => aimAngle = Mathf.Clamp(angle, 0f, 180f);
-    public void SetShotPower(float power) => shotPower = Mathf.Clamp(power, minShotPower, maxShotPower);
-    public void SetMachineGunEnergy(float value) => machineGunEnergy = Mathf.Clamp(value, 0f, maxMachineGunEnergy);
-    public void SetLaserEnergy(float value) => laserEnergy = Mathf.Clamp(value, 0f, maxLaserEnergy);
-    public void SetMissileAmmo(int v) => missileAmmo = Mathf.Max(0, v);
-    public void SetNukeAmmo(int v) => nukeAmmo = Mathf.Max(0, v);
-    public void SetNukeMissileAmmo(int v) => nukeMissileAmmo = Mathf.Max(0, v);
-    public void SetHideNukeAmmo(int v) => hideNukeAmmo = Mathf.Max(0, v);
-    public void SetDeathDroneAmmo(int v) => deathDroneAmmo = Mathf.Max(0, v);
-    public void SetJammerDroneAmmo(int v) => jammerDroneAmmo = Mathf.Max(0, v);
-    public void SetMarvAmmo(int v) => marvAmmo = Mathf.Max(0, v);
-    public void SetAirStrikeAmmo(int v) => airStrikeAmmo = Mathf.Max(0, v);
-    public void SetDeathsHeadAmmo(int v) => deathsHeadAmmo = Mathf.Max(0, v);
-    public void SetRollingMinesAmmo(int v) => rollingMinesAmmo = Mathf.Max(0, v);
-    public void SetTargetCompUnlocked(bool value) => targetCompUnlocked = value;
-    public void SetRemoteTargetCompVisual(bool value) => remoteTargetCompVisual = value;
-    public void SetShowAimArrowWithoutLocalInput(bool value) => showAimArrowWithoutLocalInput = value;
-    public void SetInitialFireCooldown(float seconds) => cooldown = Mathf.Max(cooldown, seconds);
-    public void SetEquippedWeaponFromNetwork(WeaponType weapon) => equippedWeapon = weapon;
+    public void SetAimAngle(float angle)
+    {
+        aimAngle = Mathf.Clamp(angle, 0f, 180f);
+    }
+
+    public void SetShotPower(float power)
+    {
+        shotPower = Mathf.Clamp(power, minShotPower, maxShotPower);
+    }
+
+    public void SetMachineGunEnergy(float value)
+    {
+        machineGunEnergy = Mathf.Clamp(value, 0f, maxMachineGunEnergy);
+    }
+
+    public void SetLaserEnergy(float value)
+    {
+        laserEnergy = Mathf.Clamp(value, 0f, maxLaserEnergy);
+    }
+
+    public void SetMissileAmmo(int ammo)
+    {
+        missileAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetNukeAmmo(int ammo)
+    {
+        nukeAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetNukeMissileAmmo(int ammo)
+    {
+        nukeMissileAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetHideNukeAmmo(int ammo)
+    {
+        hideNukeAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetDeathDroneAmmo(int ammo)
+    {
+        deathDroneAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetJammerDroneAmmo(int ammo)
+    {
+        jammerDroneAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetMarvAmmo(int ammo)
+    {
+        marvAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetAirStrikeAmmo(int ammo)
+    {
+        airStrikeAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetDeathsHeadAmmo(int ammo)
+    {
+        deathsHeadAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetRollingMinesAmmo(int ammo)
+    {
+        rollingMinesAmmo = Mathf.Max(0, ammo);
+    }
+
+    public void SetTargetCompUnlocked(bool value)
+    {
+        targetCompUnlocked = value;
+    }
+
+    public void SetRemoteTargetCompVisual(bool value)
+    {
+        remoteTargetCompVisual = value;
+    }
+
+    public void SetShowAimArrowWithoutLocalInput(bool value)
+    {
+        showAimArrowWithoutLocalInput = value;
+    }
+
+    public void SetInitialFireCooldown(float seconds)
+    {
+        cooldown = Mathf.Max(cooldown, seconds);
+    }
+
+    public void SetEquippedWeaponFromNetwork(WeaponType weapon)
+    {
+        equippedWeapon = weapon;
+    }
 
     public void ApplyWeaponSwitchFromNetwork(WeaponType weapon)
     {
@@ -284,20 +359,34 @@ public sealed class PlayerCannon2D : MonoBehaviour
     {
         switch (weapon)
         {
-            case WeaponType.Normal: return true;
-            case WeaponType.MachineGun: return machineGunEnergy > 0f;
-            case WeaponType.Laser: return laserEnergy > 0f;
-            case WeaponType.Missile: return missileAmmo > 0;
-            case WeaponType.Nuke: return nukeAmmo > 0;
-            case WeaponType.NukeMissile: return nukeMissileAmmo > 0;
-            case WeaponType.HideNuke: return hideNukeAmmo > 0;
-            case WeaponType.DeathDrone: return deathDroneAmmo > 0;
-            case WeaponType.JammerDrone: return jammerDroneAmmo > 0;
-            case WeaponType.Marv: return marvAmmo > 0;
-            case WeaponType.AirStrike: return airStrikeAmmo > 0;
-            case WeaponType.DeathsHead: return deathsHeadAmmo > 0;
-            case WeaponType.RollingMines: return rollingMinesAmmo > 0;
-            default: return false;
+            case WeaponType.Normal:
+                return true;
+            case WeaponType.MachineGun:
+                return machineGunEnergy > 0f;
+            case WeaponType.Laser:
+                return laserEnergy > 0f;
+            case WeaponType.Missile:
+                return missileAmmo > 0;
+            case WeaponType.Nuke:
+                return nukeAmmo > 0;
+            case WeaponType.NukeMissile:
+                return nukeMissileAmmo > 0;
+            case WeaponType.HideNuke:
+                return hideNukeAmmo > 0;
+            case WeaponType.DeathDrone:
+                return deathDroneAmmo > 0;
+            case WeaponType.JammerDrone:
+                return jammerDroneAmmo > 0;
+            case WeaponType.Marv:
+                return marvAmmo > 0;
+            case WeaponType.AirStrike:
+                return airStrikeAmmo > 0;
+            case WeaponType.DeathsHead:
+                return deathsHeadAmmo > 0;
+            case WeaponType.RollingMines:
+                return rollingMinesAmmo > 0;
+            default:
+                return false;
         }
     }
 
@@ -305,17 +394,39 @@ public sealed class PlayerCannon2D : MonoBehaviour
     {
         switch (weapon)
         {
-            case WeaponType.MachineGun: machineGunEnergy = Mathf.Max(0f, machineGunEnergy - MachineGunInterval); break;
-            case WeaponType.Missile: missileAmmo--; break;
-            case WeaponType.Nuke: nukeAmmo--; break;
-            case WeaponType.NukeMissile: nukeMissileAmmo--; break;
-            case WeaponType.HideNuke: hideNukeAmmo--; break;
-            case WeaponType.DeathDrone: deathDroneAmmo--; break;
-            case WeaponType.JammerDrone: jammerDroneAmmo--; break;
-            case WeaponType.Marv: marvAmmo--; break;
-            case WeaponType.AirStrike: airStrikeAmmo--; break;
-            case WeaponType.DeathsHead: deathsHeadAmmo--; break;
-            case WeaponType.RollingMines: rollingMinesAmmo--; break;
+            case WeaponType.MachineGun:
+                machineGunEnergy = Mathf.Max(0f, machineGunEnergy - MachineGunInterval);
+                break;
+            case WeaponType.Missile:
+                missileAmmo--;
+                break;
+            case WeaponType.Nuke:
+                nukeAmmo--;
+                break;
+            case WeaponType.NukeMissile:
+                nukeMissileAmmo--;
+                break;
+            case WeaponType.HideNuke:
+                hideNukeAmmo--;
+                break;
+            case WeaponType.DeathDrone:
+                deathDroneAmmo--;
+                break;
+            case WeaponType.JammerDrone:
+                jammerDroneAmmo--;
+                break;
+            case WeaponType.Marv:
+                marvAmmo--;
+                break;
+            case WeaponType.AirStrike:
+                airStrikeAmmo--;
+                break;
+            case WeaponType.DeathsHead:
+                deathsHeadAmmo--;
+                break;
+            case WeaponType.RollingMines:
+                rollingMinesAmmo--;
+                break;
         }
     }
 
