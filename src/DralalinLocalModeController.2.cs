@@ -59,11 +59,6 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
     private void EnterOnlineMatchPhase()
     {
-        if (onlineBattleSession == null && NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening)
-        {
-            onlineBattleSession = gameObject.AddComponent<OnlineBattleSession>();
-        }
-
         ResetMatchState();
         // The online round count is clamped to 1–50, the same range as the setup menu.
         totalRounds = Mathf.Clamp(OnlineMatchRuntime.RoundCount, 1, 50);

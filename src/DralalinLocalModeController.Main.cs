@@ -129,6 +129,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                     localPlayer = participant;
                 }
             }
+
+            onlineBattleSession = gameObject.AddComponent<OnlineBattleSession>();
         }
         else
         {

@@ -276,12 +276,7 @@ public sealed class OnlineBattleSession : MonoBehaviour
         }
 
         network.OnClientDisconnectCallback += HandleClientDisconnected;
-        if (!network.IsHost)
-        {
-            // What the host sent before this scene loaded was not heard, so the guest asks again.
-            SendCommand(new OnlineBattleCommand { playerId = LocalId, type = (int)OnlineBattleCommandType.RequestState });
-        }
-        else if (terrain != null)
+        if (network.IsHost && terrain != null)
         {
             // Every carve on the host, its own or a guest's claim, goes out to the guests.
             terrain.CircleCarved += BroadcastCarve;

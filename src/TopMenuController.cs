@@ -55,8 +55,6 @@ public sealed class TopMenuController : MonoBehaviour
 
         if (selectionIndex == 0)
         {
-            // A local match must not pick up the setup of an online match.
-            OnlineMatchRuntime.Reset();
             SceneManager.LoadScene("Dralalin");
         }
         else if (selectionIndex == 1)

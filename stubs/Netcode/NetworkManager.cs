@@ -54,10 +54,8 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig { get; set; }
         public bool IsListening { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public NetworkTime ServerTime => new NetworkTime(IsHost ? Time.realtimeSinceStartup - startedAt : Time.realtimeSinceStartup + serverTimeOffset);
-        public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
         internal ICollection<ulong> ConnectedClientIds => clients.Keys;
@@ -97,10 +95,9 @@ namespace Unity.Netcode
             var listening = listener;
             var acceptSession = session;
             new Thread(() => AcceptLoop(listening, acceptSession)) { IsBackground = true, Name = "Netcode stand-in accept" }.Start();
-            IsListening = IsHost = IsConnectedClient = true;
+            IsListening = IsHost = true;
             LocalClientId = 0;
             startedAt = Time.realtimeSinceStartup;
-            OnClientConnectedCallback?.Invoke(LocalClientId);
             return true;
         }
 
@@ -134,7 +131,7 @@ namespace Unity.Netcode
         public void Shutdown(bool discardMessageQueue = false)
         {
             session += 1;
-            IsListening = IsHost = IsConnectedClient = false;
+            IsListening = IsHost = false;
             LocalClientId = 0;
             listener?.Stop();
             listener = null;
@@ -231,7 +228,6 @@ namespace Unity.Netcode
             BitConverter.TryWriteBytes(approval.AsSpan(0, 8), clientId);
             BitConverter.TryWriteBytes(approval.AsSpan(8, 4), ServerTime.TimeAsFloat);
             connection.Send(ApprovedKind, approval);
-            OnClientConnectedCallback?.Invoke(clientId);
         }
 
         private void ReceiveFromClient(ulong clientId, byte kind, byte[] body, int connectionSession)
@@ -261,8 +257,6 @@ namespace Unity.Netcode
             {
                 LocalClientId = BitConverter.ToUInt64(body, 0);
                 serverTimeOffset = BitConverter.ToSingle(body, 8) - Time.realtimeSinceStartup;
-                IsConnectedClient = true;
-                OnClientConnectedCallback?.Invoke(LocalClientId);
             }
             else if (kind == TimeKind)
             {

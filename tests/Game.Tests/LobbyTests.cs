@@ -43,9 +43,8 @@ public sealed class LobbyTests : IDisposable
     }
 
     [Fact]
-    public void TitleShowsItsRowsAndVersionAndLocalMatchLoadsDralalinWithNoOnlineMatch()
+    public void TitleShowsItsRowsAndVersionAndLocalMatchLoadsDralalin()
     {
-        OnlineMatchRuntime.HasPendingOnlineMatch = true;
         Assert.Contains("LOCAL MATCH", Texts());
         Assert.Contains("CREATE ROOM", Texts());
         Assert.Contains("JOIN ROOM", Texts());
@@ -54,7 +53,6 @@ public sealed class LobbyTests : IDisposable
         Key(KeyCode.Return);
 
         Assert.Equal("Dralalin", SceneManager.GetActiveScene().name);
-        Assert.False(OnlineMatchRuntime.HasPendingOnlineMatch);
     }
 
     [Fact]
@@ -71,7 +69,7 @@ public sealed class LobbyTests : IDisposable
         OtherJoins(Service.Snapshot.LobbyId);
         StandInRuntime.RunSeconds(1.6f);
         Assert.Contains("RIVAL", Texts());
-        Assert.Contains("2", Texts());
+        Assert.Equal("2", MatchTests.RowValue("PLAYERS"));
     }
 
     [Fact]
@@ -130,7 +128,7 @@ public sealed class LobbyTests : IDisposable
         Lobby room = Stored(Service.Snapshot.LobbyId);
         Assert.Equal("4", room.Data["round_count"].Value);
         Assert.Equal("True", room.Data["debug_loadout"].Value);
-        Assert.Contains("ON", Texts());
+        Assert.Equal("ON", MatchTests.RowValue("IS DEBUG"));
     }
 
     [Fact]
@@ -290,8 +288,6 @@ public sealed class LobbyTests : IDisposable
         UnityEngine.Object.DontDestroyOnLoad(hostObject);
         hostObject.AddComponent<UnityTransport>().SetRelayServerData(AllocationUtils.ToRelayServerData(allocation, "dtls"));
         NetworkManager host = hostObject.AddComponent<NetworkManager>();
-        var connected = new List<ulong>();
-        host.OnClientConnectedCallback += connected.Add;
         Assert.True(host.StartHost());
         var guestObject = new GameObject("OnlineNetworkManager");
         UnityEngine.Object.DontDestroyOnLoad(guestObject);
@@ -309,7 +305,7 @@ public sealed class LobbyTests : IDisposable
         StandInRuntime.RunSeconds(1.6f);
         Assert.Contains("Battle starts in 5", Texts());
         StandInRuntime.RunSeconds(5f);
-        for (int i = 0; i < 200 && !guest.IsConnectedClient; i++)
+        for (int i = 0; i < 200 && guest.LocalClientId == 0; i++)
         {
             Thread.Sleep(5);
             StandInRuntime.Frame();
@@ -318,8 +314,7 @@ public sealed class LobbyTests : IDisposable
         Assert.Equal("Dralalin", SceneManager.GetActiveScene().name);
         Assert.False(OnlineMatchRuntime.IsHost);
         Assert.Equal(new[] { OtherId, LocalId }, OnlineMatchRuntime.Players.Select(player => player.PlayerId));
-        Assert.True(guest.IsConnectedClient);
-        Assert.Equal(new ulong[] { 0, guest.LocalClientId }, connected);
+        Assert.NotEqual(0UL, guest.LocalClientId);
     }
 
     [Fact]

@@ -39,12 +39,11 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public void GuestAsksForTheStateAndIsReadyThenLeavesTheBlackScreenOnTheHostsRelease()
+    public void GuestIsReadyThenLeavesTheBlackScreenOnTheHostsRelease()
     {
         StartMatch(gameIsHost: false);
 
         Assert.True(Until(() => Commands().Any(c => c.type == (int)OnlineBattleCommandType.GameStartBlackoutReady && c.intValue == 1)));
-        Assert.Contains(Commands(), c => c.type == (int)OnlineBattleCommandType.RequestState && c.playerId == GuestId);
         Assert.False(Input(GuestId).HasLocalInput);
 
         Send("GameStart", new OnlineBattleSession.BattleEvent());
@@ -224,7 +223,7 @@ public sealed class SessionTests : IDisposable
         NetworkManager game = Manager("OnlineNetworkManager", allocation);
         Assert.True((gameIsHost ? game : other).StartHost());
         Assert.True((gameIsHost ? other : game).StartClient());
-        Assert.True(Until(() => (gameIsHost ? other : game).IsConnectedClient));
+        Assert.True(Until(() => (gameIsHost ? other : game).LocalClientId != 0));
         foreach (string name in Names)
         {
             other.CustomMessagingManager.RegisterNamedMessageHandler("OnlineBattle." + name, (sender, payload) =>
