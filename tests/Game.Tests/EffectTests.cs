@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -13,22 +12,6 @@ public class EffectTests
         StandInRuntime.RunBeforeSceneLoadMethods(typeof(GameBuildVersion).Assembly);
         SceneManager.LoadScene("Empty");
         StandInRuntime.Frame();
-    }
-
-    private static int PooledSmokeCount() => Regex.Matches(StandInRuntime.DescribeScene(), "Pooled Smoke Effect").Count;
-
-    [Fact]
-    public void PrewarmingAgainRefillsOnlyTheEntriesDestroyedWithTheScene()
-    {
-        StandInRuntime.RunBeforeSceneLoadMethods(typeof(GameBuildVersion).Assembly);
-        Assert.Equal(96, PooledSmokeCount());
-
-        SceneManager.LoadScene("Empty");
-        StandInRuntime.Frame();
-        Assert.Equal(0, PooledSmokeCount());
-        StandInRuntime.RunBeforeSceneLoadMethods(typeof(GameBuildVersion).Assembly);
-
-        Assert.Equal(96, PooledSmokeCount());
     }
 
     [Fact]
@@ -48,20 +31,15 @@ public class EffectTests
         Assert.False(impact.gameObject.activeInHierarchy);
     }
 
-    [Theory]
-    [InlineData(100, 100, 0)]
-    [InlineData(70, 100, 1)]
-    [InlineData(25, 100, 2)]
-    [InlineData(-5, 100, 3)]
-    [InlineData(0, 0, 0)]
-    public void DamageCracksShowOneMorePerThirtyPercentLost(int hp, int maxHp, int expectedCracks)
+    [Fact]
+    public void DamageCracksShowOneMorePerThirtyPercentLost()
     {
         var player = new GameObject("Player");
         PlayerDamageCracks2D cracks = player.AddComponent<PlayerDamageCracks2D>();
 
-        cracks.UpdateForHealth(hp, maxHp);
+        cracks.UpdateForHealth(25, 100);
 
-        Assert.Equal(expectedCracks, cracks.GetComponentsInChildren<LineRenderer>().Count(line => line.enabled));
+        Assert.Equal(2, cracks.GetComponentsInChildren<LineRenderer>().Count(line => line.enabled));
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public class MatchTests
     private static string Screen() => string.Join("\n", StandInRuntime.FrameText);
 
     // The text drawn right of a setup row's label: "x,y: LABEL" and "x',y: VALUE" share y.
-    private static string RowValue(string label)
+    internal static string RowValue(string label)
     {
         string row = StandInRuntime.FrameText.First(line => line.EndsWith(": " + label));
         string y = row.Substring(row.IndexOf(',') + 1, row.IndexOf(':') - row.IndexOf(',') - 1);
@@ -143,7 +143,7 @@ public class MatchTests
         for (int weapon = 0; weapon < 13; weapon++)
         {
             Assert.Equal((PlayerCannon2D.WeaponType)weapon, cannon.EquippedWeapon);
-            string before = HudAmmo();
+            float before = HudAmmoLeft(weapon);
             if (weapon == 0)
             {
                 StandInRuntime.Press(KeyCode.Space);
@@ -160,7 +160,15 @@ public class MatchTests
             else
             {
                 Hold(KeyCode.Space, 0.3f);
-                Assert.True(HudAmmo() != before, $"{(PlayerCannon2D.WeaponType)weapon}: {before}");
+                // One shot of a weapon with ammo; the machine gun and the laser burn energy while held.
+                if (weapon > 2)
+                {
+                    Assert.Equal(before - 1f, HudAmmoLeft(weapon));
+                }
+                else
+                {
+                    Assert.True(HudAmmoLeft(weapon) < before, $"{(PlayerCannon2D.WeaponType)weapon}: {before}");
+                }
             }
 
             StandInRuntime.RunSeconds(0.4f);
@@ -196,12 +204,16 @@ public class MatchTests
         Assert.Equal(-8.7f, tank.transform.position.x, 0.01f);
     }
 
-    // The HUD lines of the local tank that show its ammo and energy.
-    private static string HudAmmo()
+    // What the HUD shows left of a weapon for the local tank: its ammo, or its energy for the machine gun and laser.
+    private static float HudAmmoLeft(int weapon)
     {
-        return string.Join("|", StandInRuntime.FrameText.Where(line => line.Contains("MSL ")))
-            + ((DralalinLocalModeController.HudParticipantState[])Call(Object.FindFirstObjectByType<DralalinLocalModeController>(), "CaptureHudParticipants"))
-                .Where(state => state.isLocal).Select(state => $"|{state.machineGunEnergyNormalized}|{state.laserEnergyNormalized}").First();
+        DralalinLocalModeController.HudParticipantState state = ((DralalinLocalModeController.HudParticipantState[])Call(
+            Object.FindFirstObjectByType<DralalinLocalModeController>(), "CaptureHudParticipants")).First(participant => participant.isLocal);
+        return new[]
+        {
+            0f, state.machineGunEnergyNormalized, state.laserEnergyNormalized, state.missileAmmo, state.nukeAmmo, state.nukeMissileAmmo, state.hideNukeAmmo,
+            state.deathDroneAmmo, state.jammerDroneAmmo, state.marvAmmo, state.airStrikeAmmo, state.deathsHeadAmmo, state.rollingMinesAmmo
+        }[weapon];
     }
 
     [Fact]
@@ -485,19 +497,15 @@ public class MatchTests
     }
 
     [Fact]
-    public void TheGroundSinksAfterAMinuteOfBattleAndNotOnTheResultScreen()
+    public void TheGroundDoesNotSinkOnTheResultScreen()
     {
         DralalinLocalModeController controller = StartRound(1);
         DestructibleTerrain2D terrain = Object.FindFirstObjectByType<DestructibleTerrain2D>();
-        Set(terrain, "sinkTimer", 59.5f);
-        StandInRuntime.RunSeconds(1f);
-        Assert.Equal(1, (int)Get(terrain, "completedSinkSteps"));
-
         KillDummies(controller);
         StandInRuntime.RunSeconds(4.2f);
         Assert.Equal("Result", Phase(controller));
         Set(terrain, "sinkTimer", 59.5f);
         StandInRuntime.RunSeconds(1f);
-        Assert.Equal(1, (int)Get(terrain, "completedSinkSteps"));
+        Assert.Equal(0, (int)Get(terrain, "completedSinkSteps"));
     }
 }

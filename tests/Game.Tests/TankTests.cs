@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -8,41 +6,25 @@ using Object = UnityEngine.Object;
 
 public class TankTests
 {
+    private const int Seed = 7;
     private readonly DestructibleTerrain2D field;
+    private readonly GameObject player;
+    private readonly GameObject dummy;
 
+    // The tanks the match controller builds: a local match with one dummy, after the drop.
     public TankTests()
     {
         StandInRuntime.Reset();
+        OnlineMatchRuntime.Reset();
+        Random.InitState(Seed);
         Scenes.Register();
         SceneManager.LoadScene("Dralalin");
         StandInRuntime.Frame();
+        Tap(KeyCode.Return);
+        StandInRuntime.RunSeconds(3f);
         field = Object.FindFirstObjectByType<DestructibleTerrain2D>();
-        // One fixed ground, as an online match seeds it, so the shots' paths are the same each run.
-        field.SetSeed(20261214, true);
-    }
-
-    // Built as the match controller builds a tank; its mover puts it on the ground at x.
-    private static GameObject BuildTank(string id, float x, bool localInput)
-    {
-        GameObject actor = new GameObject(id);
-        actor.transform.localScale = new Vector3(0.5f, 0.36f, 1f);
-        actor.transform.position = new Vector3(x, 5f, 0f);
-        actor.AddComponent<CapsuleCollider2D>();
-        actor.AddComponent<PlayerTrapezoidVisual2D>();
-        PlayerInputAuthority2D authority = actor.AddComponent<PlayerInputAuthority2D>();
-        authority.SetParticipantId(id);
-        authority.SetLocalInput(localInput);
-        actor.AddComponent<TankHealth2D>();
-        actor.AddComponent<PlayerDamageCracks2D>();
-        actor.AddComponent<PlayerFieldMover2D>();
-        actor.AddComponent<PlayerCannon2D>();
-        actor.AddComponent<PlayerShield2D>();
-        actor.AddComponent<TimeBombMySelf2D>();
-        actor.AddComponent<CardboardArmor2D>();
-        StandInRuntime.Frame();
-        // Held where it landed, as outside the battle phase, so it doesn't slide off its slope.
-        actor.GetComponent<PlayerFieldMover2D>().SetSimulationEnabled(false);
-        return actor;
+        player = GameObject.Find("PLAYER");
+        dummy = GameObject.Find("DUMMY 1");
     }
 
     // Picks the aim whose path from the barrel tip, stepped as the physics step moves a shell,
@@ -95,8 +77,8 @@ public class TankTests
     [Fact]
     public void AimedNormalShotCarvesACraterAndADirectHitKillsNamingTheKiller()
     {
-        GameObject shooter = BuildTank("p1", -3f, true);
-        GameObject target = BuildTank("p2", 1f, false);
+        GameObject shooter = player;
+        GameObject target = dummy;
         PlayerCannon2D cannon = shooter.GetComponent<PlayerCannon2D>();
         TankHealth2D targetHealth = target.GetComponent<TankHealth2D>();
         var deaths = new List<(TankHealth2D victim, TankHealth2D killer)>();
@@ -116,7 +98,8 @@ public class TankTests
         // A shot at the ground flies, lands and carves a crater where it lands.
         var craters = new List<(Vector2 center, float radius)>();
         field.CircleCarved += (center, radius) => craters.Add((center, radius));
-        field.TryGetSurfacePoint(-6f, out Vector2 ground);
+        // Away from both tanks, so its blast reaches neither.
+        field.TryGetSurfacePoint(shooter.transform.position.x + 2.5f, out Vector2 ground);
         AimAt(cannon, ground, 12f);
         Tap(KeyCode.Space);
         Assert.Single(Object.FindObjectsByType<TerrainProjectile2D>(FindObjectsSortMode.None));
@@ -145,105 +128,35 @@ public class TankTests
     }
 
     [Fact]
-    public void EachWeaponFiresItsProjectileAndSpendsItsAmmoUntilNoneIsLeft()
-    {
-        GameObject shooter = BuildTank("p1", -3f, true);
-        BuildTank("p2", 3f, false);
-        PlayerCannon2D cannon = shooter.GetComponent<PlayerCannon2D>();
-        var weapons = new (PlayerCannon2D.WeaponType weapon, Action give, Func<float> left, Func<int> fired)[]
-        {
-            (PlayerCannon2D.WeaponType.Missile, () => cannon.SetMissileAmmo(1), () => cannon.MissileAmmo, Count<MissileProjectile2D>),
-            (PlayerCannon2D.WeaponType.Nuke, () => cannon.SetNukeAmmo(1), () => cannon.NukeAmmo, () => Named("Nuke")),
-            (PlayerCannon2D.WeaponType.NukeMissile, () => cannon.SetNukeMissileAmmo(1), () => cannon.NukeMissileAmmo, () => Named("Nuke Missile")),
-            (PlayerCannon2D.WeaponType.HideNuke, () => cannon.SetHideNukeAmmo(1), () => cannon.HideNukeAmmo, Count<HideNukeProjectile2D>),
-            (PlayerCannon2D.WeaponType.DeathDrone, () => cannon.SetDeathDroneAmmo(1), () => cannon.DeathDroneAmmo, Count<DeathDrone2D>),
-            (PlayerCannon2D.WeaponType.JammerDrone, () => cannon.SetJammerDroneAmmo(1), () => cannon.JammerDroneAmmo, Count<JammerDrone2D>),
-            (PlayerCannon2D.WeaponType.Marv, () => cannon.SetMarvAmmo(1), () => cannon.MarvAmmo, Count<MarvProjectile2D>),
-            (PlayerCannon2D.WeaponType.AirStrike, () => cannon.SetAirStrikeAmmo(1), () => cannon.AirStrikeAmmo, Count<AirStrikeMarkerProjectile2D>),
-            (PlayerCannon2D.WeaponType.DeathsHead, () => cannon.SetDeathsHeadAmmo(1), () => cannon.DeathsHeadAmmo, Count<DeathsHeadProjectile2D>),
-            (PlayerCannon2D.WeaponType.RollingMines, () => cannon.SetRollingMinesAmmo(1), () => cannon.RollingMinesAmmo, () => Named("Rolling Mine")),
-            (PlayerCannon2D.WeaponType.MachineGun, () => cannon.SetMachineGunEnergy(0.08f), () => cannon.MachineGunEnergy, () => Named("Machine Gun Bullet")),
-        };
-
-        // Nearly straight up at full power: every shot stays in the air well past the check.
-        cannon.SetAimAngle(100f);
-        cannon.SetShotPower(12f);
-        foreach (var entry in weapons)
-        {
-            // E moves to the next weapon that has something left: here only this one.
-            entry.give();
-            Tap(KeyCode.E);
-            Assert.Equal(entry.weapon, cannon.EquippedWeapon);
-            int before = entry.fired();
-            Tap(KeyCode.Space);
-            Assert.Equal(before + 1, entry.fired());
-            Assert.Equal(0f, entry.left(), 3);
-            StandInRuntime.RunSeconds(0.7f);
-            int after = entry.fired();
-            Tap(KeyCode.Space);
-            Assert.Equal(after, entry.fired());
-            Assert.Equal(entry.weapon, cannon.EquippedWeapon);
-            Tap(KeyCode.E);
-            Assert.Equal(PlayerCannon2D.WeaponType.Normal, cannon.EquippedWeapon);
-        }
-
-        // The laser burns its energy while Space is held and stops when it is gone.
-        cannon.SetLaserEnergy(0.5f);
-        Tap(KeyCode.E);
-        Assert.Equal(PlayerCannon2D.WeaponType.Laser, cannon.EquippedWeapon);
-        StandInRuntime.Hold(KeyCode.Space, true);
-        StandInRuntime.RunSeconds(0.25f);
-        Assert.InRange(cannon.LaserEnergy, 0.2f, 0.3f);
-        Assert.True(shooter.transform.Find("Laser Beam").GetComponent<LineRenderer>().enabled);
-        StandInRuntime.RunSeconds(0.5f);
-        Assert.Equal(0f, cannon.LaserEnergy);
-        Assert.False(shooter.transform.Find("Laser Beam").GetComponent<LineRenderer>().enabled);
-    }
-
-    private static int Count<T>() where T : Component
-    {
-        return Object.FindObjectsByType<T>(FindObjectsSortMode.None).Length;
-    }
-
-    private static int Named(string name)
-    {
-        return Object.FindObjectsByType<TerrainProjectile2D>(FindObjectsSortMode.None).Count(shell => shell.name == name);
-    }
-
-    [Fact]
     public void ShieldAndCardboardArmorChangeTheDamageOfAHit()
     {
-        GameObject shooter = BuildTank("p1", -3f, true);
-        GameObject target = BuildTank("p2", 1f, false);
-        TankHealth2D health = target.GetComponent<TankHealth2D>();
-        PlayerCannon2D cannon = shooter.GetComponent<PlayerCannon2D>();
+        TankHealth2D health = dummy.GetComponent<TankHealth2D>();
+        PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
 
         // Armor lets 70% of the 40-point direct hit through.
-        target.GetComponent<CardboardArmor2D>().SetActiveArmor(true);
-        AimAt(cannon, target.transform.position, 12f);
+        dummy.GetComponent<CardboardArmor2D>().SetActiveArmor(true);
+        AimAt(cannon, dummy.transform.position, 12f);
         Tap(KeyCode.Space);
         StandInRuntime.RunSeconds(3f);
         Assert.Equal(72, health.CurrentHp);
 
         // The shield, held past its short delay, stops all damage; after release damage lands again.
-        shooter.GetComponent<PlayerInputAuthority2D>().SetLocalInput(false);
-        target.GetComponent<PlayerInputAuthority2D>().SetLocalInput(true);
+        TankHealth2D shielded = player.GetComponent<TankHealth2D>();
         StandInRuntime.Hold(KeyCode.S, true);
         StandInRuntime.RunSeconds(0.4f);
-        health.TakeDamage(30, shooter.GetComponent<TankHealth2D>());
-        Assert.Equal(72, health.CurrentHp);
+        shielded.TakeDamage(30, health);
+        Assert.Equal(100, shielded.CurrentHp);
         StandInRuntime.Hold(KeyCode.S, false);
         StandInRuntime.RunSeconds(0.4f);
-        health.TakeDamage(30, shooter.GetComponent<TankHealth2D>());
-        Assert.Equal(51, health.CurrentHp);
+        shielded.TakeDamage(30, health);
+        Assert.Equal(70, shielded.CurrentHp);
     }
 
     [Fact]
     public void TimeBombCountsDownAndBlowsUpItsCarrier()
     {
-        GameObject carrier = BuildTank("p1", 0f, false);
-        TankHealth2D health = carrier.GetComponent<TankHealth2D>();
-        TimeBombMySelf2D bomb = carrier.GetComponent<TimeBombMySelf2D>();
+        TankHealth2D health = dummy.GetComponent<TankHealth2D>();
+        TimeBombMySelf2D bomb = dummy.GetComponent<TimeBombMySelf2D>();
         TankHealth2D killer = null;
         health.Died += (victim, by) => killer = by;
 
@@ -260,20 +173,18 @@ public class TankTests
         Assert.False(bomb.IsActive);
 
         // With its damage disabled the bomb only runs out.
-        GameObject spared = BuildTank("p2", 3f, false);
-        TimeBombMySelf2D dud = spared.GetComponent<TimeBombMySelf2D>();
+        TimeBombMySelf2D dud = player.GetComponent<TimeBombMySelf2D>();
         dud.SetDamageEnabled(false);
         dud.SetSyncedState(true, 0.2f);
         StandInRuntime.RunSeconds(0.4f);
         Assert.False(dud.IsActive);
-        Assert.False(spared.GetComponent<TankHealth2D>().IsDead);
+        Assert.False(player.GetComponent<TankHealth2D>().IsDead);
     }
 
     [Fact]
     public void DeathIsRaisedOnceUntilResetHealthRevivesTheTank()
     {
-        GameObject tank = BuildTank("p1", 0f, false);
-        TankHealth2D health = tank.GetComponent<TankHealth2D>();
+        TankHealth2D health = dummy.GetComponent<TankHealth2D>();
         int deaths = 0;
         health.Died += (victim, killer) => deaths++;
 

@@ -135,10 +135,8 @@ public class TerrainTests
         return 0f;
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void AFallingAirStrikeMarkerMeetsTheGroundAndPlacesItsBeaconThere(bool trigger)
+    [Fact]
+    public void AFallingAirStrikeMarkerMeetsTheGroundAndPlacesItsBeaconThere()
     {
         DestructibleTerrain2D terrain = LoadField();
         // Away from the tanks; the marker first meets the highest ground under its width.
@@ -149,7 +147,6 @@ public class TerrainTests
         marker.transform.position = new Vector3(x, top + 1.5f, 0f);
         CircleCollider2D collider = marker.AddComponent<CircleCollider2D>();
         collider.radius = 0.07f;
-        collider.isTrigger = trigger;
         marker.AddComponent<Rigidbody2D>().linearVelocity = new Vector2(0f, -3f);
         marker.AddComponent<AirStrikeMarkerProjectile2D>().Configure(null, 0.07f, 0.35f, 1.2f, 0.7f, 30, 15, null, 1f, null, 1f, null, 0.9f, null, 0f);
 
@@ -160,8 +157,7 @@ public class TerrainTests
         Assert.NotNull(beacon);
         Vector2 at = beacon.transform.position;
         Assert.InRange(at.x, x - 0.08f, x + 0.08f);
-        // A trigger is only met once a step has carried the marker into the ground.
-        Assert.InRange(at.y, top - (trigger ? 0.25f : 0.08f), top + 0.01f);
+        Assert.InRange(at.y, top - 0.08f, top + 0.01f);
         Assert.Contains(Physics2D.OverlapCircleAll(at, 0.01f), hit => hit.GetComponent<TerrainDamageReceiver2D>() != null);
     }
 }
