@@ -10,7 +10,7 @@ public class MatchTests
     private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     private const int Seed = 7;
 
-    private static DralalinLocalModeController LoadMatch(int seed = Seed)
+    internal static DralalinLocalModeController LoadMatch(int seed = Seed)
     {
         StandInRuntime.Reset();
         OnlineMatchRuntime.Reset();
@@ -22,7 +22,7 @@ public class MatchTests
     }
 
     // A tap is one frame down and one frame up, so the menus' axis latch sees each press.
-    private static void Tap(KeyCode key, int times = 1)
+    internal static void Tap(KeyCode key, int times = 1)
     {
         for (int i = 0; i < times; i++)
         {

@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
 public class TankTests
 {
-    private const int Seed = 7;
     private readonly DestructibleTerrain2D field;
     private readonly GameObject player;
     private readonly GameObject dummy;
@@ -14,13 +12,8 @@ public class TankTests
     // The tanks the match controller builds: a local match with one dummy, after the drop.
     public TankTests()
     {
-        StandInRuntime.Reset();
-        OnlineMatchRuntime.Reset();
-        Random.InitState(Seed);
-        Scenes.Register();
-        SceneManager.LoadScene("Dralalin");
-        StandInRuntime.Frame();
-        Tap(KeyCode.Return);
+        MatchTests.LoadMatch();
+        MatchTests.Tap(KeyCode.Return);
         StandInRuntime.RunSeconds(3f);
         field = Object.FindFirstObjectByType<DestructibleTerrain2D>();
         player = GameObject.Find("PLAYER");
@@ -66,14 +59,6 @@ public class TankTests
             && !field.IsSolidAtWorldPoint(position + new Vector2(0.15f, 0f)) && !field.IsSolidAtWorldPoint(position + new Vector2(-0.15f, 0f));
     }
 
-    // A key pressed for one frame, then let go for one.
-    private static void Tap(KeyCode key)
-    {
-        StandInRuntime.Press(key);
-        StandInRuntime.Frame();
-        StandInRuntime.Frame();
-    }
-
     [Fact]
     public void AimedNormalShotCarvesACraterAndADirectHitKillsNamingTheKiller()
     {
@@ -101,7 +86,7 @@ public class TankTests
         // Away from both tanks, so its blast reaches neither.
         field.TryGetSurfacePoint(shooter.transform.position.x + 2.5f, out Vector2 ground);
         AimAt(cannon, ground, 12f);
-        Tap(KeyCode.Space);
+        MatchTests.Tap(KeyCode.Space);
         Assert.Single(Object.FindObjectsByType<TerrainProjectile2D>(FindObjectsSortMode.None));
         for (int i = 0; i < 180 && craters.Count == 0; i++)
         {
@@ -116,12 +101,12 @@ public class TankTests
 
         // A direct hit takes 40 HP; a tank at 40 HP dies and names the shooter.
         AimAt(cannon, target.transform.position, 12f);
-        Tap(KeyCode.Space);
+        MatchTests.Tap(KeyCode.Space);
         StandInRuntime.RunSeconds(3f);
         Assert.Equal(60, targetHealth.CurrentHp);
         targetHealth.ForceHealth(40);
         AimAt(cannon, target.transform.position, 12f);
-        Tap(KeyCode.Space);
+        MatchTests.Tap(KeyCode.Space);
         StandInRuntime.RunSeconds(3f);
         Assert.True(targetHealth.IsDead);
         Assert.Equal((targetHealth, shooter.GetComponent<TankHealth2D>()), Assert.Single(deaths));
@@ -136,7 +121,7 @@ public class TankTests
         // Armor lets 70% of the 40-point direct hit through.
         dummy.GetComponent<CardboardArmor2D>().SetActiveArmor(true);
         AimAt(cannon, dummy.transform.position, 12f);
-        Tap(KeyCode.Space);
+        MatchTests.Tap(KeyCode.Space);
         StandInRuntime.RunSeconds(3f);
         Assert.Equal(72, health.CurrentHp);
 
