@@ -55,6 +55,7 @@ public sealed class UfoEvent2D : MonoBehaviour
     private Vector2 abductionTargetPosition;
     private Vector2 capturedStartPosition;
     private LineRenderer abductionBeamLine;
+    private LineRenderer satelliteLaserLine;
     private LineRenderer[] captureArmLines;
     private NukeFlattenPhase nukeFlattenPhase;
     private LineRenderer[] nukeFlattenLaserLines;
@@ -796,10 +797,12 @@ public sealed class UfoEvent2D : MonoBehaviour
 
     private void DrawLaserVisual(Vector2 origin, Vector2 end)
     {
-        var line = GetComponent<LineRenderer>();
+        var line = satelliteLaserLine;
         if (line == null)
         {
-            line = gameObject.AddComponent<LineRenderer>();
+            var lineObject = new GameObject("UFO Satellite Laser");
+            lineObject.transform.SetParent(transform, false);
+            line = satelliteLaserLine = lineObject.AddComponent<LineRenderer>();
             line.useWorldSpace = true;
             line.positionCount = 2;
             line.startWidth = 0.22f;
@@ -810,8 +813,7 @@ public sealed class UfoEvent2D : MonoBehaviour
             line.endColor = new Color(1f, 1f, 1f, 0.65f);
         }
 
-        // This shared LineRenderer is visible only during the satellite laser. BeginExit disables
-        // it too.
+        // This LineRenderer is visible only during the satellite laser. BeginExit disables it too.
         line.enabled = state == UfoState.Event && eventKind == UfoEventKind.SatelliteLaser;
         line.SetPosition(0, origin);
         line.SetPosition(1, end);
@@ -822,7 +824,7 @@ public sealed class UfoEvent2D : MonoBehaviour
         state = UfoState.Exit;
         stateTimer = 0f;
         smoke?.SetEmissionState(false, false);
-        var line = GetComponent<LineRenderer>();
+        var line = satelliteLaserLine;
         if (line != null)
         {
             line.enabled = false;

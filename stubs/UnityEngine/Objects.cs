@@ -86,6 +86,13 @@ namespace UnityEngine
 
         internal Component AddComponent(Type type)
         {
+            // As in Unity, an object holds one renderer: a second one is refused with an error.
+            if (typeof(Renderer).IsAssignableFrom(type) && GetComponent(typeof(Renderer)) != null)
+            {
+                Console.Error.WriteLine("Error: can't add " + type.Name + " to " + name + ": it already holds a renderer");
+                return null;
+            }
+
             foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
                 foreach (Type t in req.types)
                     if (t != null && GetComponent(t) == null) AddComponent(t);

@@ -415,6 +415,31 @@ public class MatchTests
     }
 
     [Fact]
+    public void AShotDownForcedUfoComesBackAndSweepsItsSatelliteLaserDown()
+    {
+        DralalinLocalModeController controller = StartRound(1, 3);
+        Set(controller, "roundUfoEventKind", 3);
+        UfoEvent2D ufo = RunUntilFound<UfoEvent2D>(2.5f);
+        while (Get(ufo, "state").ToString() != "Patrol")
+        {
+            StandInRuntime.Frame();
+        }
+
+        Tap(KeyCode.Space);
+        Object.FindFirstObjectByType<TerrainProjectile2D>().transform.position = ufo.transform.position;
+        while (Get(ufo, "state").ToString() != "Event")
+        {
+            StandInRuntime.Frame();
+        }
+
+        StandInRuntime.RunSeconds(0.5f);
+        LineRenderer beam = Assert.Single(ufo.GetComponentsInChildren<LineRenderer>(), line => line.enabled);
+        Vector3[] ends = (Vector3[])Get(beam, "positions");
+        Assert.Equal(ufo.transform.position.x, ends[0].x, 3);
+        Assert.Equal(ends[0].y - 12f, ends[1].y, 3);
+    }
+
+    [Fact]
     public void ForcedBuriedItemsAreDugUpAndPickedUpAndDropAgainOnDeath()
     {
         DralalinLocalModeController controller = StartRound(1, 4);
