@@ -1805,7 +1805,7 @@ public class PlayerFieldMover2D : MonoBehaviour
             for (int i = 0; i < overlapCount; i++)
             {
                 Collider2D overlapped = terrainOverlapResults[i];
-                if (overlapped == null || !overlapped.enabled || overlapped.transform.root != field.transform)
+                if (!IsFieldCollider(overlapped))
                 {
                     continue;
                 }
@@ -2019,7 +2019,7 @@ public class PlayerFieldMover2D : MonoBehaviour
         for (int i = 0; i < overlapCount; i++)
         {
             Collider2D overlapped = terrainOverlapResults[i];
-            if (overlapped == null || !overlapped.enabled || overlapped.transform.root != field.transform)
+            if (!IsFieldCollider(overlapped))
             {
                 continue;
             }

@@ -204,6 +204,24 @@ public class MatchTests
         Assert.Equal(-8.7f, tank.transform.position.x, 0.01f);
     }
 
+    [Fact]
+    public void TheDropLandsTheTankAlikeWhenTheFieldIsNestedUnderAParent()
+    {
+        float Landing(bool nested)
+        {
+            LoadMatch();
+            if (nested)
+            {
+                Object.FindFirstObjectByType<DestructibleTerrain2D>().transform.SetParent(new GameObject("Stage").transform, true);
+            }
+            Tap(KeyCode.Return);
+            StandInRuntime.RunSeconds(3f);
+            return GameObject.Find("PLAYER").transform.position.y;
+        }
+
+        Assert.Equal(Landing(false), Landing(true), 3);
+    }
+
     // What the HUD shows left of a weapon for the local tank: its ammo, or its energy for the machine gun and laser.
     private static float HudAmmoLeft(int weapon)
     {
