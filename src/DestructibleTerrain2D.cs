@@ -82,7 +82,7 @@ public class DestructibleTerrain2D : MonoBehaviour
     private float sinkAnimationToOffsetY;
     private float sinkRenderOffsetY;
     private bool pendingFlattenAfterSinkAnimation;
-    private bool[,] pendingSinkCells;
+    private int pendingSinkRows;
     private float cameraShakeTimer;
     private Vector3 lastCameraShakeOffset;
     private Camera shakingCamera;
@@ -211,7 +211,7 @@ public class DestructibleTerrain2D : MonoBehaviour
         sinkAnimationToOffsetY = 0f;
         sinkRenderOffsetY = 0f;
         pendingFlattenAfterSinkAnimation = false;
-        pendingSinkCells = null;
+        pendingSinkRows = 0;
 
         if (Application.isPlaying && randomizeSeedOnPlay)
         {
@@ -665,7 +665,7 @@ public class DestructibleTerrain2D : MonoBehaviour
         }
         else
         {
-            pendingSinkCells = BuildLoweredCells(sinkRows);
+            pendingSinkRows = sinkRows;
             StartSinkAnimation(0f, -sinkRows * cellSize);
         }
 
@@ -727,10 +727,10 @@ public class DestructibleTerrain2D : MonoBehaviour
             pendingFlattenAfterSinkAnimation = false;
             FlattenToIndestructibleBottom();
         }
-        else if (pendingSinkCells != null)
+        else if (pendingSinkRows > 0)
         {
-            solidCells = pendingSinkCells;
-            pendingSinkCells = null;
+            solidCells = BuildLoweredCells(pendingSinkRows);
+            pendingSinkRows = 0;
         }
 
         FillIndestructibleBottom();
@@ -898,7 +898,7 @@ public class DestructibleTerrain2D : MonoBehaviour
             Regenerate();
         }
 
-        pendingSinkCells = null;
+        pendingSinkRows = 0;
         pendingFlattenAfterSinkAnimation = false;
         sinkAnimationTimer = 0f;
         sinkRenderOffsetY = 0f;

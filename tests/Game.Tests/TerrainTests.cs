@@ -104,6 +104,10 @@ public class TerrainTests
 
         float firstStep = RunUntilTheGroundMoves(terrain, 3f, before) - start;
         Assert.InRange(firstStep, 59.5f, 61f);
+        // A crater carved while the ground is still sinking stays in the lowered ground.
+        float x = HighestSurfaceX(terrain);
+        terrain.CarveCircle(new Vector2(x, SurfaceY(terrain, x)), 0.5f);
+        float craterTop = SurfaceY(terrain, x) - Private(terrain, "sinkRenderOffsetY") + Private(terrain, "sinkAnimationToOffsetY");
         float maxShake = 0f;
         for (int i = 0; i < 70; i++)
         {
@@ -114,11 +118,15 @@ public class TerrainTests
         Assert.Equal(cameraY, cameraTransform.position.y, 4);
         float lowered = SurfaceY(terrain, 0f);
         Assert.True(lowered < before - 1f);
+        Assert.Equal(craterTop, SurfaceY(terrain, x), 3);
 
         // The next step waits 8 s from the end of the 1 s sinking animation.
         float secondStep = RunUntilTheGroundMoves(terrain, 10f, lowered) - start;
         Assert.InRange(secondStep - firstStep, 8.9f, 9.2f);
     }
+
+    private static float Private(DestructibleTerrain2D terrain, string field) =>
+        (float)typeof(DestructibleTerrain2D).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(terrain);
 
     private static float RunUntilTheGroundMoves(DestructibleTerrain2D terrain, float seconds, float surfaceY)
     {
