@@ -234,8 +234,10 @@ public sealed class HiddenEquipmentDrop2D : MonoBehaviour
         }
 
         // Fallback when the terrain has no surface at x: casts down from y=8 across 16 units, so
-        // ground below y=-8 is not found.
-        RaycastHit2D hit = Physics2D.Raycast(new Vector2(x, 8f), Vector2.down, 16f);
+        // ground below y=-8 is not found. Triggers, such as this drop's own pickup circle and other
+        // drops, and tanks are not ground.
+        RaycastHit2D hit = System.Array.Find(Physics2D.RaycastAll(new Vector2(x, 8f), Vector2.down, 16f),
+            candidate => !candidate.collider.isTrigger && candidate.collider.GetComponentInParent<TankHealth2D>() == null);
         if (hit.collider == null)
         {
             return false;

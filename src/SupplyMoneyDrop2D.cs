@@ -188,8 +188,10 @@ public sealed class SupplyMoneyDrop2D : MonoBehaviour
         }
 
         // Raycast fallback from y = 8 downward, with a distance equal to the tilt constant of 16,
-        // so it only covers ground between y = 8 and y = -8.
-        RaycastHit2D hit = Physics2D.Raycast(new Vector2(x, 8f), Vector2.down, ParachuteTiltAngle);
+        // so it only covers ground between y = 8 and y = -8. Triggers, such as this crate's own
+        // pickup circle and other drops, and tanks are not ground.
+        RaycastHit2D hit = System.Array.Find(Physics2D.RaycastAll(new Vector2(x, 8f), Vector2.down, ParachuteTiltAngle),
+            candidate => !candidate.collider.isTrigger && candidate.collider.GetComponentInParent<TankHealth2D>() == null);
         if (hit.collider == null)
         {
             return false;

@@ -144,6 +144,21 @@ public class TerrainTests
     }
 
     [Fact]
+    public void DropsGivenNoTerrainLandOnTheGroundTheirRayMeets()
+    {
+        LoadField();
+        float[] tankXs = Object.FindObjectsByType<TankHealth2D>(FindObjectsSortMode.None).Select(tank => tank.transform.position.x).ToArray();
+        float[] xs = Enumerable.Range(-8, 17).Select(i => i + Cell / 4f).Where(c => tankXs.All(t => Mathf.Abs(t - c) > 1.5f)).ToArray();
+        SupplyMoneyDrop2D crate = SupplyMoneyDrop2D.Spawn(new Vector2(xs[0], GroundBelow(xs[0]).point.y + 1f), Vector2.zero, 0.2f, null, null);
+        HiddenEquipmentDrop2D item = HiddenEquipmentDrop2D.Spawn(HiddenEquipmentKind.CardboardArmor, new Vector2(xs[1], GroundBelow(xs[1]).point.y + 1f), null, null);
+
+        StandInRuntime.RunSeconds(3f);
+
+        Assert.Equal(GroundBelow(crate.transform.position.x).point.y + 0.05f, crate.transform.position.y, 3);
+        Assert.Equal(GroundBelow(item.transform.position.x).point.y + 0.13f, item.transform.position.y, 3);
+    }
+
+    [Fact]
     public void AFallingAirStrikeMarkerMeetsTheGroundAndPlacesItsBeaconThere()
     {
         DestructibleTerrain2D terrain = LoadField();
