@@ -62,12 +62,14 @@ public sealed class HideNukeProjectile2D : MonoBehaviour
             return;
         }
 
-        apexY = Mathf.Max(apexY, transform.position.y);
+        // While rising, the apex is foreseen from the upward speed under gravity.
+        float rise = Mathf.Max(0f, body.linearVelocity.y);
+        apexY = Mathf.Max(apexY, transform.position.y + rise * rise / (2f * Mathf.Abs(Physics2D.gravity.y * body.gravityScale)));
         wasAscending |= body.linearVelocity.y > 0.01f;
 
         float totalRise = Mathf.Max(0.01f, apexY - spawnPosition.y);
-        // Progress is height above launch as a fraction of the highest point so far; at the apex
-        // it is 1, so blinking starts once the shell has climbed past 60%.
+        // Progress is height above launch as a fraction of the apex; at the apex it is 1, so
+        // blinking starts once the shell has climbed past 60%.
         float progress = Mathf.Clamp01((transform.position.y - spawnPosition.y) / totalRise);
         if (!wasAscending || progress < BlinkStartProgress)
         {

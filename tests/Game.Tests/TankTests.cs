@@ -138,6 +138,38 @@ public class TankTests
     }
 
     [Fact]
+    public void AHideNukeStartsBlinkingPastSixtyPercentOfItsClimb()
+    {
+        PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
+        cannon.SetHideNukeAmmo(1);
+        cannon.SetAimAngle(90f);
+        cannon.SetShotPower(12f);
+        for (int i = 0; i < 13 && cannon.EquippedWeapon != PlayerCannon2D.WeaponType.HideNuke; i++)
+        {
+            MatchTests.Tap(KeyCode.E);
+        }
+
+        StandInRuntime.Press(KeyCode.Space);
+        StandInRuntime.Frame();
+        HideNukeProjectile2D nuke = Object.FindFirstObjectByType<HideNukeProjectile2D>();
+        SpriteRenderer sprite = nuke.GetComponent<SpriteRenderer>();
+        float start = nuke.transform.position.y;
+        float top = start;
+        float hiddenAt = float.NaN;
+        for (int i = 0; i < 180 && nuke.transform.position.y >= top; i++)
+        {
+            top = nuke.transform.position.y;
+            if (!sprite.enabled && float.IsNaN(hiddenAt))
+            {
+                hiddenAt = top;
+            }
+            StandInRuntime.Frame();
+        }
+
+        Assert.InRange((hiddenAt - start) / (top - start), 0.55f, 0.7f);
+    }
+
+    [Fact]
     public void TimeBombCountsDownAndBlowsUpItsCarrier()
     {
         TankHealth2D health = dummy.GetComponent<TankHealth2D>();
