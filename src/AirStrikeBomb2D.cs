@@ -30,8 +30,8 @@ public static class AirStrikeBomb2D
         // rather than assumed to be a default.
         var bombObject = PooledProjectile2D.Rent("air-strike-bomb", "AIR STRIKE Bomb", position, Quaternion.identity);
         bombObject.transform.position = position;
-        // The collider radius is in local units and scales with the transform, so the world hit
-        // radius is radius times radius times 1.2; with radius 0.5 that gives 0.3.
+        // The collider radius is in local units and scales with the transform, so it is divided by
+        // the scale below to make the world hit radius equal radius.
         bombObject.transform.localScale = Vector3.one * radius * 1.2f;
         bombObject.tag = "Untagged";
 
@@ -50,7 +50,7 @@ public static class AirStrikeBomb2D
         var collider = GetOrAddComponent<CircleCollider2D>(bombObject);
         collider.enabled = true;
         collider.isTrigger = false;
-        collider.radius = radius;
+        collider.radius = radius / bombObject.transform.localScale.x;
         collider.offset = Vector2.zero;
         collider.sharedMaterial = null;
         // Each new bomb ignores collisions with every existing projectile, so bombs dropped 0.08

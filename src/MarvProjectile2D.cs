@@ -162,7 +162,8 @@ public class MarvProjectile2D : MonoBehaviour
         CircleCollider2D collider = GetOrAddComponent<CircleCollider2D>(child);
         collider.enabled = true;
         collider.isTrigger = false;
-        collider.radius = childRadius;
+        // The radius is local and scales with the transform, so the world radius is childRadius.
+        collider.radius = childRadius / child.transform.localScale.x;
         collider.offset = Vector2.zero;
         collider.sharedMaterial = null;
         IgnoreOwnerColliders(collider);

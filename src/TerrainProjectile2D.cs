@@ -742,8 +742,8 @@ public class TerrainProjectile2D : MonoBehaviour
     }
 
     /// <summary>
-    /// The radius is taken from the circle radius, or half the smaller scaled capsule side, or half
-    /// the bounds extent. It is at least 0.001, and 0.08 is used with no collider.
+    /// The radius is taken from the scaled circle radius, or half the smaller scaled capsule side, or
+    /// half the bounds extent. It is at least 0.001, and 0.08 is used with no collider.
     /// </summary>
     private float ProjectileRadius()
     {
@@ -754,7 +754,7 @@ public class TerrainProjectile2D : MonoBehaviour
 
         if (projectileCollider is CircleCollider2D circle)
         {
-            return Mathf.Max(0.001f, circle.radius);
+            return Mathf.Max(0.001f, circle.radius * Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y)));
         }
 
         if (projectileCollider is CapsuleCollider2D capsule)

@@ -137,6 +137,35 @@ public class TankTests
         Assert.Equal(70, shielded.CurrentHp);
     }
 
+    // E steps to the next weapon that has ammo.
+    private static void Equip(PlayerCannon2D cannon, PlayerCannon2D.WeaponType weapon)
+    {
+        for (int i = 0; i < 13 && cannon.EquippedWeapon != weapon; i++)
+        {
+            MatchTests.Tap(KeyCode.E);
+        }
+    }
+
+    [Fact]
+    public void AMirvSplitsIntoWarheadsWhoseBodiesReachTheirWholeRadius()
+    {
+        PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
+        cannon.SetMarvAmmo(1);
+        cannon.SetAimAngle(90f);
+        cannon.SetShotPower(12f);
+        Equip(cannon, PlayerCannon2D.WeaponType.Marv);
+        MatchTests.Tap(KeyCode.Space);
+        GameObject warhead = null;
+        for (int i = 0; i < 180 && warhead == null; i++)
+        {
+            StandInRuntime.Frame();
+            warhead = GameObject.Find("Marv Reentry Vehicle");
+        }
+
+        Physics2D.SyncTransforms();
+        Assert.Contains(warhead.GetComponent<Collider2D>(), Physics2D.OverlapCircleAll((Vector2)warhead.transform.position + Vector2.right * 0.075f, 0.001f));
+    }
+
     [Fact]
     public void AHideNukeStartsBlinkingPastSixtyPercentOfItsClimb()
     {
@@ -144,10 +173,7 @@ public class TankTests
         cannon.SetHideNukeAmmo(1);
         cannon.SetAimAngle(90f);
         cannon.SetShotPower(12f);
-        for (int i = 0; i < 13 && cannon.EquippedWeapon != PlayerCannon2D.WeaponType.HideNuke; i++)
-        {
-            MatchTests.Tap(KeyCode.E);
-        }
+        Equip(cannon, PlayerCannon2D.WeaponType.HideNuke);
 
         StandInRuntime.Press(KeyCode.Space);
         StandInRuntime.Frame();

@@ -182,5 +182,15 @@ public class TerrainTests
         Assert.InRange(at.x, x - 0.08f, x + 0.08f);
         Assert.InRange(at.y, top - 0.08f, top + 0.01f);
         Assert.Contains(Physics2D.OverlapCircleAll(at, 0.01f), hit => hit.GetComponent<TerrainDamageReceiver2D>() != null);
+
+        // The bombers' bombs have bodies as wide as their 0.07 radius.
+        GameObject bomb = null;
+        for (int i = 0; i < 600 && bomb == null; i++)
+        {
+            StandInRuntime.Frame();
+            bomb = GameObject.Find("AIR STRIKE Bomb");
+        }
+        Physics2D.SyncTransforms();
+        Assert.Contains(bomb.GetComponent<Collider2D>(), Physics2D.OverlapCircleAll((Vector2)bomb.transform.position + Vector2.right * 0.065f, 0.001f));
     }
 }
