@@ -114,11 +114,12 @@ public sealed class SupplyMoneyDrop2D : MonoBehaviour
             return;
         }
 
-        // Horizontal launch speed decays to zero over roughly inertialBlendTime. The clamp stops
-        // frames longer than that value from reversing direction.
+        // Launch speed blends into the parachute's fall over roughly inertialBlendTime: horizontal
+        // speed to zero and vertical speed to FallSpeed, so a shield's or an outside push holds
+        // while it lasts. The clamp stops frames longer than that value from reversing direction.
         float dampK = Mathf.Clamp01(1f - Time.deltaTime / inertialBlendTime);
         velocity.x *= dampK;
-        velocity.y = -FallSpeed;
+        velocity.y = Mathf.Lerp(-FallSpeed, velocity.y, dampK);
         basePosition += velocity * Time.deltaTime;
 
         float swingAmount = Mathf.Sin((age + swaySeed) * SwaySpeed);

@@ -196,6 +196,19 @@ public class TankTests
     }
 
     [Fact]
+    public void AHeldShieldHoldsASupplyCrateUpOffTheTank()
+    {
+        SupplyMoneyDrop2D crate = SupplyMoneyDrop2D.Spawn((Vector2)player.transform.position + Vector2.up * 0.5f, Vector2.zero, 0.2f,
+            Object.FindFirstObjectByType<DralalinLocalModeController>(), field);
+        StandInRuntime.Hold(KeyCode.S, true);
+        StandInRuntime.RunSeconds(1f);
+        StandInRuntime.Hold(KeyCode.S, false);
+
+        Assert.True(crate != null);
+        Assert.True(crate.transform.position.y > player.transform.position.y + 0.4f);
+    }
+
+    [Fact]
     public void TimeBombCountsDownAndBlowsUpItsCarrier()
     {
         TankHealth2D health = dummy.GetComponent<TankHealth2D>();
