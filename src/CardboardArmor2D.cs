@@ -77,7 +77,7 @@ public sealed class CardboardArmor2D : MonoBehaviour
             outline = obj.AddComponent<LineRenderer>();
             outline.useWorldSpace = true;
             outline.loop = false;
-            // Must equal the 8 + 9 + 9 points written by UpdateOutline; a different count leaves
+            // Must equal the 9 + 8 + 9 points written by UpdateOutline; a different count leaves
             // stale or out-of-range positions.
             outline.positionCount = Points;
             outline.startWidth = 0.035f;
@@ -98,9 +98,15 @@ public sealed class CardboardArmor2D : MonoBehaviour
         float left = b.min.x, right = b.max.x;
         float bottom = b.min.y, top = b.max.y;
 
-        // Points run along the top from left to right, down the right side, then up the left; with
-        // loop off the bottom edge stays open.
+        // Points run up the left side, along the top from left to right, then down the right side;
+        // with loop off the bottom edge stays open.
         int i = 0;
+        for (int j = 1; j < 10; j++)
+        {
+            float t = j / 10f;
+            outline.SetPosition(i++, new Vector3(left, Mathf.Lerp(bottom + 0.0455f, top, t),
+                transform.position.z - 0.15f));
+        }
         for (int j = 0; j < 8; j++)
         {
             float t = j / 7f;
@@ -113,12 +119,6 @@ public sealed class CardboardArmor2D : MonoBehaviour
             // Starting at j = 1 skips the top-right corner already written by the top edge, and j
             // stops before 10 so the side never reaches the bottom.
             outline.SetPosition(i++, new Vector3(right, Mathf.Lerp(top, bottom + 0.0455f, t),
-                transform.position.z - 0.15f));
-        }
-        for (int j = 1; j < 10; j++)
-        {
-            float t = j / 10f;
-            outline.SetPosition(i++, new Vector3(left, Mathf.Lerp(bottom + 0.0455f, top, t),
                 transform.position.z - 0.15f));
         }
     }

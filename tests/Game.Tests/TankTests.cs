@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -118,8 +119,12 @@ public class TankTests
         TankHealth2D health = dummy.GetComponent<TankHealth2D>();
         PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
 
-        // Armor lets 70% of the 40-point direct hit through.
+        // Armor lets 70% of the 40-point direct hit through. Its outline is open at the bottom.
         dummy.GetComponent<CardboardArmor2D>().SetActiveArmor(true);
+        StandInRuntime.Frame();
+        Vector3[] outline = (Vector3[])typeof(LineRenderer).GetField("positions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .GetValue(health.GetComponentsInChildren<LineRenderer>().Single(line => line.name == "Cardboard Armor Outline"));
+        Assert.All(outline.Zip(outline.Skip(1)), segment => Assert.InRange(((Vector2)segment.First - (Vector2)segment.Second).magnitude, 0f, 0.2f));
         AimAt(cannon, dummy.transform.position, 12f);
         MatchTests.Tap(KeyCode.Space);
         StandInRuntime.RunSeconds(3f);
