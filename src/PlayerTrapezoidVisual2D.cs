@@ -19,6 +19,7 @@ public class PlayerTrapezoidVisual2D : MonoBehaviour
     [SerializeField] private bool syncRideHeight = true;
 
     private SpriteRenderer spriteRenderer;
+    private Sprite generatedSprite;
 
     public void SetColor(Color value)
     {
@@ -39,8 +40,16 @@ public class PlayerTrapezoidVisual2D : MonoBehaviour
     private void UpdateVisual()
     {
         spriteRenderer = spriteRenderer != null ? spriteRenderer : GetComponent<SpriteRenderer>();
-        // A new texture and sprite are created on every call, including every inspector change.
-        spriteRenderer.sprite = CreateTrapezoidSprite();
+        // A new texture and sprite are created on every call, including every inspector change,
+        // and the ones the previous call made are destroyed.
+        if (generatedSprite != null)
+        {
+            DestroyImmediate(generatedSprite.texture);
+            DestroyImmediate(generatedSprite);
+        }
+
+        generatedSprite = CreateTrapezoidSprite();
+        spriteRenderer.sprite = generatedSprite;
         spriteRenderer.color = color;
         SyncBodyToVisual();
     }

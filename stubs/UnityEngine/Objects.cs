@@ -31,6 +31,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => Loop.ScheduleDestroy(obj, t);
+        public static void DestroyImmediate(Object obj) => Loop.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {

@@ -71,7 +71,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        internal Texture2D texture;
+        public Texture2D texture { get; private set; }
         public Bounds bounds { get; private set; }
 
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float ppu)

@@ -102,7 +102,10 @@ public class MatchTests
 
         Tap(KeyCode.RightArrow, 2);
         Tap(KeyCode.DownArrow);
+        // Another dummy recolours the tanks; each tank's old generated sprite is released.
+        Sprite playerSprite = GameObject.Find("PLAYER").GetComponent<SpriteRenderer>().sprite;
         Tap(KeyCode.LeftShift);
+        Assert.True(playerSprite == null);
         Tap(KeyCode.UpArrow, 2);
         Tap(KeyCode.RightArrow);
         Assert.Equal("3", RowValue("ROUNDS"));
