@@ -986,6 +986,8 @@ public class DestructibleTerrain2D : MonoBehaviour
             }
         }
 
+        // The context menu can rebuild in edit mode, before Awake has looked the filter up.
+        meshFilter = meshFilter != null ? meshFilter : GetComponent<MeshFilter>();
         Mesh mesh = meshFilter.sharedMesh;
         if (mesh == null)
         {
