@@ -106,9 +106,10 @@ public sealed class AirStrikeBeacon2D : MonoBehaviour
     private IEnumerator StrikeRoutine()
     {
         yield return new WaitForSeconds(BeaconDuration);
-        // Hides the beacon before the first bomber appears; Update can still toggle it back on
-        // during the spawn loop.
+        // Hides the beacon before the first bomber appears and stops Update's blinking, so it
+        // stays hidden during the spawn loop; the coroutine runs on.
         spriteRenderer.enabled = false;
+        enabled = false;
 
         for (int index = 0; index < BomberCount; index++)
         {
