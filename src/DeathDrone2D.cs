@@ -204,7 +204,7 @@ public sealed class DeathDrone2D : MonoBehaviour
             return;
         }
         if (state != State.Flying) return;
-        if (collision.collider.GetComponentInParent<TankHealth2D>() == owner && Time.time - launchTime < OwnerGraceDuration) return;
+        if (owner != null && collision.collider.GetComponentInParent<TankHealth2D>() == owner && Time.time - launchTime < OwnerGraceDuration) return;
 
         Vector2 impactPoint = collision.contactCount > 0 ? collision.GetContact(0).point : (Vector2)transform.position;
         Deploy(impactPoint);
