@@ -27,7 +27,11 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
         if (onlineMatchMode && !IsOnlineHostAuthority())
         {
-            if (collector.IsLocal)
+            // A kind the collector already holds is refused here as the host refuses it.
+            bool held = kind == HiddenEquipmentKind.WhiteHole ? collector.HasWhiteHole
+                : kind == HiddenEquipmentKind.BlackHole ? collector.HasBlackHole
+                : kind == HiddenEquipmentKind.CardboardArmor && collector.HasCardboardArmor;
+            if (collector.IsLocal && !held)
             {
                 SendRemoteCommand(OnlineBattleCommandType.PickupHiddenEquipment, (int)kind);
                 RemoveHiddenEquipmentDrop(kind);
