@@ -26,6 +26,7 @@ public class PlayerShield2D : MonoBehaviour
     private const int ShieldSegments = 96;
 
     private static AudioClip cachedShieldStartSound;
+    private static Material shieldLineMaterial;
     private const float OwnerProjectileGraceTime = 0.3f;
     private const float RollingMineRepulsionMultiplier = 5f;
     private TankHealth2D health;
@@ -120,12 +121,13 @@ public class PlayerShield2D : MonoBehaviour
 
     private void Update()
     {
-        // Without input authority, or when the tank is dead, the shield is forced off every frame.
-        // Because UpdateVisual is skipped here, the ring is not redrawn while this holds.
+        // Without input authority, or when the tank is dead, the shield is forced off every frame
+        // and the ring is redrawn as it collapses.
         if (!HasGameplayInput() || health == null || health.IsDead)
         {
             SetShieldState(false);
             ApplyInvulnerable(false);
+            UpdateVisual();
             return;
         }
 
@@ -322,7 +324,7 @@ public class PlayerShield2D : MonoBehaviour
         // is almost no tangential part.
         float side = away.x * velocity.y - away.y * velocity.x;
         if (Mathf.Abs(side) > 0.001f)
-            return tangent * -Mathf.Sign(side);
+            return tangent * Mathf.Sign(side);
 
         return tangent;
     }
@@ -367,7 +369,8 @@ public class PlayerShield2D : MonoBehaviour
         lineRenderer.startWidth = shieldLineWidth;
         lineRenderer.endWidth = shieldLineWidth;
         lineRenderer.sortingOrder = 30;
-        lineRenderer.material = new Material(Shader.Find("Sprites/Default"));
+        // One material is shared by every shield ring, so none is left behind with a destroyed tank.
+        lineRenderer.material = shieldLineMaterial != null ? shieldLineMaterial : (shieldLineMaterial = new Material(Shader.Find("Sprites/Default")));
         lineRenderer.startColor = new Color(0.35f, 0.95f, 1f, 0.78f);
         lineRenderer.endColor = new Color(0.8f, 1f, 1f, 0.55f);
         lineRenderer.enabled = false;
