@@ -158,11 +158,12 @@ public class SmokeTrailEmitter2D : MonoBehaviour
         float traveled = 0f;
         for (int i = 0; i < maxBetweenSmokes; i++)
         {
-            traveled += spacing;
-            if (traveled > travelDistance)
+            if (traveled + spacing > travelDistance)
             {
                 break;
             }
+
+            traveled += spacing;
 
             EmitSmoke(previousPosition + travelDirection * traveled);
         }
