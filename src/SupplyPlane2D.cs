@@ -545,11 +545,12 @@ public sealed class SupplyPlane2D : MonoBehaviour
 
         var renderer = particles.GetComponent<ParticleSystemRenderer>();
         renderer.sortingOrder = 73;
-        // A new material is created for each explosion. Shader.Find needs "Sprites/Default" to be
-        // available in the build.
+        // A new material is created for each explosion and destroyed with the puff. Shader.Find
+        // needs "Sprites/Default" to be available in the build.
         renderer.material = new Material(Shader.Find("Sprites/Default"));
 
         Destroy(puffObject, 1.2f);
+        Destroy(renderer.material, 1.2f);
     }
 
     private static Sprite PlaneSprite()
