@@ -1112,9 +1112,10 @@ public class DestructibleTerrain2D : MonoBehaviour
     private Vector2 LocalToGrid(Vector2 localPosition)
     {
         Vector2 origin = LocalOrigin();
+        float gridY = (localPosition.y - origin.y) / cellSize;
         // Removes the sink offset so a point on the moving terrain maps back to its unshifted
-        // cell.
-        return new Vector2((localPosition.x - origin.x) / cellSize, (localPosition.y - origin.y - sinkRenderOffsetY) / cellSize);
+        // cell. The protected floor rows are drawn without the offset, so points on them keep it.
+        return new Vector2((localPosition.x - origin.x) / cellSize, IsIndestructibleBottomCell(Mathf.FloorToInt(gridY)) ? gridY : gridY - sinkRenderOffsetY / cellSize);
     }
 
     private float RenderOffsetForRow(int y)
