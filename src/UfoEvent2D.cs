@@ -26,6 +26,7 @@ public sealed class UfoEvent2D : MonoBehaviour
     private const int NukeFlattenAfterimageCount = 4;
     private static readonly Collider2D[] ProjectileHitBuffer = new Collider2D[16];
     private static Sprite ufoSprite;
+    private static Material lineMaterial;
     private static AudioClip ufoLoopSound;
     private static AudioClip impactSound;
     private static AudioClip directHitSound;
@@ -577,7 +578,7 @@ public sealed class UfoEvent2D : MonoBehaviour
         abductionBeamLine.useWorldSpace = true;
         abductionBeamLine.positionCount = 2;
         abductionBeamLine.sortingOrder = 75;
-        abductionBeamLine.material = new Material(Shader.Find("Sprites/Default"));
+        abductionBeamLine.material = LineMaterial();
         abductionBeamLine.enabled = false;
         return abductionBeamLine;
     }
@@ -621,7 +622,7 @@ public sealed class UfoEvent2D : MonoBehaviour
             line.useWorldSpace = true;
             line.positionCount = 2;
             line.sortingOrder = 75;
-            line.material = new Material(Shader.Find("Sprites/Default"));
+            line.material = LineMaterial();
             line.enabled = false;
             captureArmLines[i] = line;
         }
@@ -808,7 +809,7 @@ public sealed class UfoEvent2D : MonoBehaviour
             line.startWidth = 0.22f;
             line.endWidth = 0.34f;
             line.sortingOrder = 76;
-            line.material = new Material(Shader.Find("Sprites/Default"));
+            line.material = LineMaterial();
             line.startColor = new Color(0.55f, 1f, 1f, 0.8f);
             line.endColor = new Color(1f, 1f, 1f, 0.65f);
         }
@@ -945,7 +946,7 @@ public sealed class UfoEvent2D : MonoBehaviour
             // Newer lines get a higher sorting order, from 78 down to 75, so the main beam draws
             // over its afterimages.
             line.sortingOrder = 78 - i;
-            line.material = new Material(Shader.Find("Sprites/Default"));
+            line.material = LineMaterial();
             line.enabled = false;
             nukeFlattenLaserLines[i] = line;
         }
@@ -1158,6 +1159,15 @@ public sealed class UfoEvent2D : MonoBehaviour
         generatedImpactSound = AudioClip.Create("UFO Impact Explosion", sampleCount, 1, sampleRate, false);
         generatedImpactSound.SetData(samples, 0);
         return generatedImpactSound;
+    }
+
+    /// <summary>
+    /// One material is shared by every beam, arm and laser line, so none is left behind when a
+    /// saucer is destroyed.
+    /// </summary>
+    private static Material LineMaterial()
+    {
+        return lineMaterial != null ? lineMaterial : (lineMaterial = new Material(Shader.Find("Sprites/Default")));
     }
 
     private static Sprite UfoSprite()
