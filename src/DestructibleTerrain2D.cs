@@ -1114,7 +1114,8 @@ public class DestructibleTerrain2D : MonoBehaviour
         Vector2 origin = LocalOrigin();
         float gridY = (localPosition.y - origin.y) / cellSize;
         // Removes the sink offset so a point on the moving terrain maps back to its unshifted
-        // cell. The protected floor rows are drawn without the offset, so points on them keep it.
+        // cell. The protected floor rows are drawn without the offset, so a point on them is not
+        // shifted.
         return new Vector2((localPosition.x - origin.x) / cellSize, IsIndestructibleBottomCell(Mathf.FloorToInt(gridY)) ? gridY : gridY - sinkRenderOffsetY / cellSize);
     }
 

@@ -86,7 +86,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         // Alpha is clamped to the 0 to 1 range. Only the colour's RGB is used; the incoming alpha
         // is replaced.
         GUI.color = new Color(color.r, color.g, color.b, Mathf.Clamp01(alpha));
-        // GUI y grows downward, so a cursor pointing down stacks wide to narrow.
+        // GUI y grows downward: a cursor pointing up stacks narrow to wide, one pointing down wide
+        // to narrow.
         if (!pointsDown)
         {
             GUI.DrawTexture(new Rect(rect.x + rect.width * 0.25f, rect.y, rect.width * 0.5f, rect.height * 0.45f), whiteTexture);

@@ -164,7 +164,6 @@ public class SmokeTrailEmitter2D : MonoBehaviour
             }
 
             traveled += spacing;
-
             EmitSmoke(previousPosition + travelDirection * traveled);
         }
 

@@ -412,7 +412,8 @@ public sealed class SupplyPlane2D : MonoBehaviour
         body.angularVelocity = -Mathf.Sign(directionSign) * 240f;
 
         collider.isTrigger = false;
-        // The radius is local and scales with the transform, so the world radius is RollingMineRadius.
+        // The radius is local and scales with the transform, so the world radius is
+        // RollingMineRadius.
         collider.radius = RollingMineRadius / mineObject.transform.localScale.x;
         collider.sharedMaterial = RollingMinePhysicsMaterial();
 
