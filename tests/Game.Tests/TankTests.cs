@@ -142,9 +142,11 @@ public class TankTests
         Assert.Equal(70, shielded.CurrentHp);
     }
 
-    // E steps to the next weapon that has ammo.
-    private static void Equip(PlayerCannon2D cannon, PlayerCannon2D.WeaponType weapon)
+    // Aims straight up at power 12 and equips the weapon; E steps to the next weapon that has ammo.
+    private static void AimStraightUpWith(PlayerCannon2D cannon, PlayerCannon2D.WeaponType weapon)
     {
+        cannon.SetAimAngle(90f);
+        cannon.SetShotPower(12f);
         for (int i = 0; i < 13 && cannon.EquippedWeapon != weapon; i++)
         {
             MatchTests.Tap(KeyCode.E);
@@ -156,9 +158,7 @@ public class TankTests
     {
         PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
         cannon.SetMarvAmmo(1);
-        cannon.SetAimAngle(90f);
-        cannon.SetShotPower(12f);
-        Equip(cannon, PlayerCannon2D.WeaponType.Marv);
+        AimStraightUpWith(cannon, PlayerCannon2D.WeaponType.Marv);
         MatchTests.Tap(KeyCode.Space);
         GameObject warhead = null;
         for (int i = 0; i < 180 && warhead == null; i++)
@@ -176,9 +176,7 @@ public class TankTests
     {
         PlayerCannon2D cannon = player.GetComponent<PlayerCannon2D>();
         cannon.SetHideNukeAmmo(1);
-        cannon.SetAimAngle(90f);
-        cannon.SetShotPower(12f);
-        Equip(cannon, PlayerCannon2D.WeaponType.HideNuke);
+        AimStraightUpWith(cannon, PlayerCannon2D.WeaponType.HideNuke);
 
         StandInRuntime.Press(KeyCode.Space);
         StandInRuntime.Frame();
