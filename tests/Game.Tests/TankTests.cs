@@ -160,15 +160,7 @@ public class TankTests
         cannon.SetMarvAmmo(1);
         AimStraightUpWith(cannon, PlayerCannon2D.WeaponType.Marv);
         MatchTests.Tap(KeyCode.Space);
-        GameObject warhead = null;
-        for (int i = 0; i < 180 && warhead == null; i++)
-        {
-            StandInRuntime.Frame();
-            warhead = GameObject.Find("Marv Reentry Vehicle");
-        }
-
-        Physics2D.SyncTransforms();
-        Assert.Contains(warhead.GetComponent<Collider2D>(), Physics2D.OverlapCircleAll((Vector2)warhead.transform.position + Vector2.right * 0.075f, 0.001f));
+        TerrainTests.AssertTheBodyReaches("Marv Reentry Vehicle", 0.075f, 180);
     }
 
     [Fact]

@@ -184,13 +184,20 @@ public class TerrainTests
         Assert.Contains(Physics2D.OverlapCircleAll(at, 0.01f), hit => hit.GetComponent<TerrainDamageReceiver2D>() != null);
 
         // The bombers' bombs have bodies as wide as their 0.07 radius.
-        GameObject bomb = null;
-        for (int i = 0; i < 600 && bomb == null; i++)
+        AssertTheBodyReaches("AIR STRIKE Bomb", 0.065f, 600);
+    }
+
+    // Runs up to that many frames until an object of that name appears, then checks that a point
+    // that far right of its centre lies in its collider.
+    internal static void AssertTheBodyReaches(string name, float reach, int frames)
+    {
+        GameObject found = null;
+        for (int i = 0; i < frames && found == null; i++)
         {
             StandInRuntime.Frame();
-            bomb = GameObject.Find("AIR STRIKE Bomb");
+            found = GameObject.Find(name);
         }
         Physics2D.SyncTransforms();
-        Assert.Contains(bomb.GetComponent<Collider2D>(), Physics2D.OverlapCircleAll((Vector2)bomb.transform.position + Vector2.right * 0.065f, 0.001f));
+        Assert.Contains(found.GetComponent<Collider2D>(), Physics2D.OverlapCircleAll((Vector2)found.transform.position + Vector2.right * reach, 0.001f));
     }
 }
