@@ -39,7 +39,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         GUI.color = selected ? new Color(0.85f, 0.78f, 0.18f, 0.95f) : new Color(0.15f, 0.34f, 0.18f, 0.95f);
         GUI.DrawTexture(rect, whiteTexture);
         GUI.color = Color.white;
-        GUI.Label(new Rect(rect.x, rect.y + DeadBodyMaxFallSpeed, rect.width, 24f), number.ToString(), selected ? selectedStyle : bodyStyle);
+        GUI.Label(new Rect(rect.x, rect.y + 10f, rect.width, 24f), number.ToString(), selected ? selectedStyle : bodyStyle);
         DrawSpawnCursors(rect, slotIndex);
     }
 
@@ -69,13 +69,13 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             // the same four horizontal positions.
             bool pointsDown = occupantIndex < 4;
             // This spreads up to four cursors symmetrically around the slot centre. For indices 0
-            // to 3, (i % 4 - 1.5) gives -1.5, -0.5, 0.5 and 1.5 times DeadBodyMaxFallSpeed.
-            float offsetX = (occupantIndex % 4 - 1.5f) * DeadBodyMaxFallSpeed;
-            float centerX = slotRect.x + slotRect.width * 0.5f - DeadBodyMaxFallSpeed + offsetX;
+            // to 3, (i % 4 - 1.5) gives -1.5, -0.5, 0.5 and 1.5 times 10.
+            float offsetX = (occupantIndex % 4 - 1.5f) * 10f;
+            float centerX = slotRect.x + slotRect.width * 0.5f - 10f + offsetX;
             float y = pointsDown ? slotRect.y - 18f : slotRect.y + slotRect.height + 8f;
             // The local cursor is drawn at 40% alpha until the local confirmation flag is set.
             float alpha = participant == localPlayer && !localSpawnConfirmed ? 0.4f : 1f;
-            DrawSpawnCursor(new Rect(centerX, y, 20f, DeadBodyMaxFallSpeed), GetParticipantColor(participant), pointsDown, alpha);
+            DrawSpawnCursor(new Rect(centerX, y, 20f, 10f), GetParticipantColor(participant), pointsDown, alpha);
         }
     }
 
@@ -168,7 +168,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             Vector3 pivot = new Vector3(outboundPoint.x, outboundPoint.y, 0f);
             // Rotating about the label's own orbit point: translate to the pivot, rotate, then
             // translate back. Each label is turned by its orbit angle plus DefaultAimAngle.
-            Matrix4x4 transform = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle + DefaultAimAngle), Vector3.one)
+            Matrix4x4 transform = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle + 90f), Vector3.one)
                                   * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
             GUI.matrix = guiMatrix * transform;
             GUI.Label(labelRect, "WINNER", style);

@@ -69,7 +69,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                         && !participant.IsLocal
                         && participant.Mover != null)
                     {
-                        participant.Mover.ReconcileNetworkTransform(new Vector2(states[i].x, states[i].y), states[i].rotationZ, GameStartBlackDuration, 0.28f);
+                        participant.Mover.ReconcileNetworkTransform(new Vector2(states[i].x, states[i].y), states[i].rotationZ, 1.5f, 0.28f);
                     }
                     else
                     {
@@ -553,7 +553,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         roundAircraftFromRight = state.roundAircraftFromRight;
         roundSupplyPlaneDropsRollingMines = state.roundSupplyPlaneDropsRollingMines;
         roundUfoEventKind = Mathf.Clamp(state.roundUfoEventKind, 0, 3);
-        roundUfoSatelliteEntryX = Mathf.Clamp(state.roundUfoSatelliteEntryX, -5.5f, BattleRepeatRoundDropStartY);
+        roundUfoSatelliteEntryX = Mathf.Clamp(state.roundUfoSatelliteEntryX, -5.5f, 5.5f);
         roundAircraftSeed = state.roundAircraftSeed;
         roundAircraftSpawnNetworkTime = state.roundAircraftSpawnNetworkTime;
         roundSupplyPlaneShotDown = state.roundSupplyPlaneShotDown;

@@ -244,7 +244,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             {
                 enableHiddenJammerDrone = !enableHiddenJammerDrone;
             }
-            else if (setupIndex == NormalProjectileDirectHitMoney)
+            else if (setupIndex == 10)
             {
                 // White hole and black hole are mutually exclusive in the menu.
                 enableHiddenWhiteHole = !enableHiddenWhiteHole;
@@ -524,7 +524,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         }
 
         roundUfoEventKind = UnityEngine.Random.Range(0, 4);
-        roundUfoSatelliteEntryX = UnityEngine.Random.Range(-5.5f, BattleRepeatRoundDropStartY);
+        roundUfoSatelliteEntryX = UnityEngine.Random.Range(-5.5f, 5.5f);
 
         if (onlineMatchMode)
         {
@@ -671,8 +671,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         }
 
         Camera camera = Camera.main;
-        float cameraHalfWidth = 5f * (camera != null ? camera.aspect : 16f / 9f) + GameStartWhiteFadeDuration;
-        float cameraHalfHeight = DeadBodyFallGravity;
+        float cameraHalfWidth = 5f * (camera != null ? camera.aspect : 16f / 9f) + 1f;
+        float cameraHalfHeight = 5f;
         float halfEdge = Mathf.Max(cameraHalfWidth, cameraHalfHeight);
         bool fromRight = roundAircraftFromRight;
         Vector2 start = new Vector2(fromRight ? halfEdge : -halfEdge, 5.12f);
@@ -693,8 +693,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         }
 
         Camera camera = Camera.main;
-        float cameraHalfWidth = 5f * (camera != null ? camera.aspect : 16f / 9f) + GameStartWhiteFadeDuration;
-        float cameraHalfHeight = DeadBodyFallGravity;
+        float cameraHalfWidth = 5f * (camera != null ? camera.aspect : 16f / 9f) + 1f;
+        float cameraHalfHeight = 5f;
         float halfEdge = Mathf.Max(cameraHalfWidth, cameraHalfHeight);
         bool fromRight = roundAircraftFromRight;
         Vector2 start = new Vector2(fromRight ? halfEdge : -halfEdge, 3.9f);

@@ -232,7 +232,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 continue;
             }
 
-            participant.DeadBodyFallVelocity = Mathf.Max(-10f, participant.DeadBodyFallVelocity - DeadBodyFallGravity * deltaTime);
+            participant.DeadBodyFallVelocity = Mathf.Max(-DeadBodyMaxFallSpeed, participant.DeadBodyFallVelocity - DeadBodyFallGravity * deltaTime);
             position.y += participant.DeadBodyFallVelocity * deltaTime;
             if (position.y <= groundY)
             {
