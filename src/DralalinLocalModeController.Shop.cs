@@ -105,8 +105,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
             // This is the same rule as CountAliveParticipants. It must run after the resource
             // conversion, because AwardRoundLeaderSurvivalBonus reads SurvivedRound next.
-            bool survived = !state.IsDisconnected && state.Health != null && !state.Health.IsDead;
-            state.SurvivedRound = survived;
+            state.SurvivedRound = !state.IsDisconnected && state.Health != null && !state.Health.IsDead;
         }
 
         // Runs before the phase switch, so the broadcast below already includes the bonus.
@@ -444,7 +443,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         {
             // Gacha rewards are random and rolled only on the host. The client deducts the money
             // and plays the sound, but grants no item.
-            if (item == DralalinLocalModeController.ShopItem.Gacha)
+            if (item == ShopItem.Gacha)
             {
                 if (localPlayer != null && localPlayer.Money >= GachaCost)
                 {
@@ -483,8 +482,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             case 4: return participant.Money >= 100;
             case 5: return participant.Money >= 50;
             case 6: return participant.Money >= 50;
-            case 7: return participant.Money >= 200;
-            case 8: return participant.Money >= 250;
+            case 7: return participant.Money >= AirStrikeCost;
+            case 8: return participant.Money >= DeathsHeadCost;
             case 9: return participant.Money >= 25;
             case 10: return participant.Money >= TargetCompCost;
             case 11: return participant.Money >= HoverCoilCost;
@@ -569,8 +568,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 {
                     participant.Money -= 50;
                     participant.JumpJetPurchaseCount++;
-                    float maxJet = participant.Mover != null ? participant.Mover.MaxJetEnergy : 0f;
-                    participant.JumpJetStoredEnergy += maxJet;
+                    participant.JumpJetStoredEnergy += participant.Mover != null ? participant.Mover.MaxJetEnergy : 0f;
                     participant.HasJumpJet = participant.JumpJetStoredEnergy > 0f;
                 }
                 break;
@@ -599,8 +597,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                     participant.Money -= 25;
                     // With no cannon, 1 unit of energy is credited instead of the cannon maximum.
                     // The jump jet and shield branches credit 0 in the same case.
-                    float maxMg = participant.Cannon != null ? participant.Cannon.MaxMachineGunEnergy : 1f;
-                    participant.MachineGunStoredEnergy += maxMg;
+                    participant.MachineGunStoredEnergy += participant.Cannon != null ? participant.Cannon.MaxMachineGunEnergy : 1f;
                     participant.HasMachineGun = participant.MachineGunStoredEnergy > 0f;
                 }
                 break;
@@ -634,18 +631,18 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 break;
 
             case ShopItem.AirStrike:
-                if (participant.Money >= 200)
+                if (participant.Money >= AirStrikeCost)
                 {
-                    participant.Money -= 200;
+                    participant.Money -= AirStrikeCost;
                     participant.AirStrikePurchaseCount++;
                     participant.HasAirStrike = participant.AirStrikePurchaseCount > 0;
                 }
                 break;
 
             case ShopItem.DeathsHead:
-                if (participant.Money >= 250)
+                if (participant.Money >= DeathsHeadCost)
                 {
-                    participant.Money -= 250;
+                    participant.Money -= DeathsHeadCost;
                     participant.DeathsHeadPurchaseCount++;
                     participant.HasDeathsHead = participant.DeathsHeadPurchaseCount > 0;
                 }
@@ -674,8 +671,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 {
                     participant.Money -= 100;
                     participant.ShieldPurchaseCount++;
-                    float maxShield = participant.Shield != null ? participant.Shield.MaxShieldEnergy : 0f;
-                    participant.ShieldStoredEnergy += maxShield;
+                    participant.ShieldStoredEnergy += participant.Shield != null ? participant.Shield.MaxShieldEnergy : 0f;
                     participant.HasShield = participant.ShieldStoredEnergy > 0f;
                 }
                 break;
