@@ -629,7 +629,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         position = Vector2.zero;
         // Each segment is 5.4666667 wide, with a 0.35 margin trimmed from both ends so
         // neighbouring items do not sit on a shared boundary.
-        float segmentWidth = 5.4666667f;
+        float segmentWidth = (SpawnRangeMaxX - SpawnRangeMinX) / 3f;
         float minX = SpawnRangeMinX + (segmentWidth * index) + 0.35f;
         float maxX = SpawnRangeMinX + (segmentWidth * (index + 1)) - 0.35f;
 
