@@ -935,11 +935,10 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             }
 
             Bounds visualBounds = ResolveParticipantVisualBounds(participant.Actor);
-            Vector3 labelPosition = new Vector3(
+            participant.NameLabel.transform.position = new Vector3(
                 visualBounds.center.x,
                 visualBounds.min.y - 0.06f,
                 participant.Actor.transform.position.z);
-            participant.NameLabel.transform.position = labelPosition;
             // Rotation and scale are reset every frame so the label stays upright and the same
             // size even if the actor tilts or scales.
             participant.NameLabel.transform.rotation = Quaternion.identity;

@@ -641,7 +641,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             return false;
         }
 
-        position = (Vector2)participant.Actor.transform.position;
+        position = participant.Actor.transform.position;
         rotationZ = participant.Actor.transform.eulerAngles.z;
         motionVelocity = participant.Mover != null ? participant.Mover.MotionVelocity : Vector2.zero;
         hoverCoilActive = participant.Mover != null && participant.Mover.IsHoverCoilActive;
