@@ -732,7 +732,7 @@ public sealed class OnlineLobbyMenuController : MonoBehaviour
             {
                 // A version mismatch keeps the typed code so it is shown along with the reason.
                 // Any other join error is reported as not found, and the input is cleared.
-                if (error.StartsWith("Version mismatch:", System.StringComparison.Ordinal))
+                if (error.StartsWith(OnlineMultiplayerService.VersionMismatchErrorPrefix, System.StringComparison.Ordinal))
                 {
                     joinErrorMessage = error;
                     statusMessage = "Cannot join this room.";
