@@ -364,11 +364,11 @@ public sealed partial class OnlineMultiplayerService : MonoBehaviour
 
             // Joining is refused unless the host's build version string matches exactly. A missing
             // value shows as "unknown".
-            var roomVer = ReadLobbyData(lobby, HostVersionKey);
-            if (!string.Equals(roomVer, GameBuildVersion.Current, StringComparison.Ordinal))
+            var hostVersion = ReadLobbyData(lobby, HostVersionKey);
+            if (!string.Equals(hostVersion, GameBuildVersion.Current, StringComparison.Ordinal))
             {
-                var roomLabel = string.IsNullOrEmpty(roomVer) ? "unknown" : roomVer;
-                SetError($"{VersionMismatchErrorPrefix} host ver {roomLabel} / your ver {GameBuildVersion.Current}");
+                var hostVersionLabel = string.IsNullOrEmpty(hostVersion) ? "unknown" : hostVersion;
+                SetError($"{VersionMismatchErrorPrefix} host ver {hostVersionLabel} / your ver {GameBuildVersion.Current}");
                 // Returning instead of throwing keeps this version-mismatch error text.
                 // RunBusyAsync only replaced the error when the call started.
                 return;
