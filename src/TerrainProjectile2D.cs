@@ -166,7 +166,7 @@ public class TerrainProjectile2D : MonoBehaviour
         triggerScreenWhiteoutOnExplosion = false;
         carveTerrainOnDirectHit = false;
         deferDirectHitWhileShielded = false;
-        ownerDirectHitGraceTime = RemoteExtrapolationLimit;
+        ownerDirectHitGraceTime = 0.1f;
         ownerDirectHitGraceDistance = 0.05f;
         spawnImpactSmoke = true;
         impactSound = null;
