@@ -128,8 +128,7 @@ public sealed class HideNukeProjectile2D : MonoBehaviour
             return;
         }
 
-        Vector2 groundedPoint = collision.contactCount > 0 ? collision.GetContact(0).point : (Vector2)transform.position;
-        Arm(groundedPoint);
+        Arm(collision.contactCount > 0 ? collision.GetContact(0).point : (Vector2)transform.position);
     }
 
     private void OnTriggerEnter2D(Collider2D other)
