@@ -123,8 +123,7 @@ public class MarvProjectile2D : MonoBehaviour
             // Each child is 0.5 slower than the one before, with a minimum of 1. With a base speed
             // of 7 and five children that gives 6.5, 6, 5.5, 5 and 4.5, so they land apart.
             float childSpeedWithLoss = Mathf.Max(1f, baseSpeed - (i + 1) * 0.5f);
-            Vector2 childVelocity = baseDirection * childSpeedWithLoss;
-            SpawnChild(origin, childVelocity, i);
+            SpawnChild(origin, baseDirection * childSpeedWithLoss, i);
         }
 
         enabled = false;
