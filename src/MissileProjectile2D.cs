@@ -162,7 +162,6 @@ public class MissileProjectile2D : MonoBehaviour
         }
 
         Vector2 velocityDirection = body.linearVelocity.normalized;
-        float angle = Mathf.Atan2(velocityDirection.y, velocityDirection.x) * Mathf.Rad2Deg;
-        body.MoveRotation(angle);
+        body.MoveRotation(Mathf.Atan2(velocityDirection.y, velocityDirection.x) * Mathf.Rad2Deg);
     }
 }
