@@ -117,8 +117,7 @@ public class DestructibleTerrain2D : MonoBehaviour
 
             // Top edge of the cell plus the current sink offset, so the point follows the terrain
             // while it is animating down.
-            Vector2 localSurface = new Vector2(origin.x + (x + 0.5f) * cellSize, origin.y + (y + 1) * cellSize + RenderOffsetForRow(y));
-            worldPoint = transform.TransformPoint(localSurface);
+            worldPoint = transform.TransformPoint(new Vector2(origin.x + (x + 0.5f) * cellSize, origin.y + (y + 1) * cellSize + RenderOffsetForRow(y)));
             return true;
         }
 
@@ -132,8 +131,7 @@ public class DestructibleTerrain2D : MonoBehaviour
             Regenerate();
         }
 
-        Vector2 localPoint = transform.InverseTransformPoint(worldPoint);
-        Vector2 grid = LocalToGrid(localPoint);
+        Vector2 grid = LocalToGrid(transform.InverseTransformPoint(worldPoint));
         int x = Mathf.FloorToInt(grid.x);
         int y = Mathf.FloorToInt(grid.y);
         // Rows above or below the grid count as empty rather than throwing.
@@ -545,8 +543,7 @@ public class DestructibleTerrain2D : MonoBehaviour
 
     private bool CarveCircleCells(Vector2 worldCenter, float radius)
     {
-        Vector2 localCenter = transform.InverseTransformPoint(worldCenter);
-        Vector2 centerGrid = LocalToGrid(localCenter);
+        Vector2 centerGrid = LocalToGrid(transform.InverseTransformPoint(worldCenter));
         // The bounding box is in grid units and clamped to the grid. A cell is removed only when
         // its centre is inside the circle.
         float radiusCells = radius / cellSize;
@@ -824,8 +821,7 @@ public class DestructibleTerrain2D : MonoBehaviour
         float fade = 1f - Mathf.SmoothStep(0f, 1f, normalized);
         // Uses unscaled time, so the wobble keeps its rate when Time.timeScale changes. It fades
         // out with a smoothstep over the sink duration.
-        float offsetY = Mathf.Sin(Time.unscaledTime * Mathf.Max(0f, cameraShakeFrequency)) * cameraShakeAmplitude * fade;
-        lastCameraShakeOffset = new Vector3(0f, offsetY, 0f);
+        lastCameraShakeOffset = new Vector3(0f, Mathf.Sin(Time.unscaledTime * Mathf.Max(0f, cameraShakeFrequency)) * cameraShakeAmplitude * fade, 0f);
         shakingCamera.transform.position += lastCameraShakeOffset;
     }
 
