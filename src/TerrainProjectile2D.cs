@@ -759,8 +759,7 @@ public class TerrainProjectile2D : MonoBehaviour
 
         if (projectileCollider is CapsuleCollider2D capsule)
         {
-            Vector2 scale = new Vector2(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y));
-            Vector2 effectiveSize = Vector2.Scale(capsule.size, scale);
+            Vector2 effectiveSize = Vector2.Scale(capsule.size, new Vector2(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y)));
             // For example, a capsule of size (0.2, 0.6) at scale 1 gives a radius of 0.1.
             return Mathf.Max(0.001f, Mathf.Min(Mathf.Abs(effectiveSize.x), Mathf.Abs(effectiveSize.y)) * 0.5f);
         }
@@ -826,8 +825,7 @@ public class TerrainProjectile2D : MonoBehaviour
                 continue;
             }
 
-            Vector2 closestPoint = hit.ClosestPoint(position);
-            float distance = Vector2.Distance(position, closestPoint);
+            float distance = Vector2.Distance(position, hit.ClosestPoint(position));
             // The distance is measured to the nearest point of the collider, not its centre, so
             // large tanks are caught by blasts at their edge.
             if (distance > blastRadius || !hitTanks.Add(hitTank))
