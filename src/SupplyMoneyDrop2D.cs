@@ -188,10 +188,10 @@ public sealed class SupplyMoneyDrop2D : MonoBehaviour
             return true;
         }
 
-        // Raycast fallback from y = 8 downward, with a distance equal to the tilt constant of 16,
+        // Raycast fallback from y = 8 downward, with a distance of 16,
         // so it only covers ground between y = 8 and y = -8. Triggers, such as this crate's own
         // pickup circle and other drops, and tanks are not ground.
-        RaycastHit2D hit = System.Array.Find(Physics2D.RaycastAll(new Vector2(x, 8f), Vector2.down, ParachuteTiltAngle),
+        RaycastHit2D hit = System.Array.Find(Physics2D.RaycastAll(new Vector2(x, 8f), Vector2.down, 16f),
             candidate => !candidate.collider.isTrigger && candidate.collider.GetComponentInParent<TankHealth2D>() == null);
         if (hit.collider == null)
         {
