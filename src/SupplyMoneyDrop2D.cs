@@ -364,17 +364,17 @@ public sealed class SupplyMoneyDrop2D : MonoBehaviour
         }
 
         // Drawn white so the renderer colour can tint it.
-        Color gold = new Color(1f, 1f, 1f, 1f);
+        Color coinColor = new Color(1f, 1f, 1f, 1f);
         for (int y = 4; y <= 10; y++)
         {
             for (int x = 4; x <= 11; x++)
             {
-                Vector2 center = new Vector2(x - 7.5f, y - 7f);
+                Vector2 offset = new Vector2(x - 7.5f, y - 7f);
                 // Fills an ellipse of radius about 3.6 px around (7.5, 7), inside the 16x16
                 // texture.
-                if (center.sqrMagnitude <= 13f)
+                if (offset.sqrMagnitude <= 13f)
                 {
-                    texture.SetPixel(x, y, gold);
+                    texture.SetPixel(x, y, coinColor);
                 }
             }
         }
