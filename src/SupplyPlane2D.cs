@@ -111,10 +111,10 @@ public sealed class SupplyPlane2D : MonoBehaviour
     {
         // A kinematic body, not affected by gravity, lets the trigger collider report contacts
         // without physics pushing the plane around.
-        var staticBody = gameObject.AddComponent<Rigidbody2D>();
-        staticBody.bodyType = RigidbodyType2D.Kinematic;
-        staticBody.gravityScale = 0f;
-        staticBody.simulated = true;
+        var kinematicBody = gameObject.AddComponent<Rigidbody2D>();
+        kinematicBody.bodyType = RigidbodyType2D.Kinematic;
+        kinematicBody.gravityScale = 0f;
+        kinematicBody.simulated = true;
 
         var glowObject = new GameObject("Supply Plane Glow");
         glowObject.transform.SetParent(transform, false);
