@@ -1234,8 +1234,7 @@ public sealed class UfoEvent2D : MonoBehaviour
             // The 520 Hz hum wobbles ±18 Hz at 5.5 Hz. The clip is 0.42 s long and is looped by
             // AttachLoop.
             var hover = Mathf.Sin(TwoPi * 5.5f * time) * 18f;
-            var humBase = Mathf.Sin(TwoPi * (520f + hover) * time) * 0.24f;
-            samples[i] = humBase;
+            samples[i] = Mathf.Sin(TwoPi * (520f + hover) * time) * 0.24f;
         }
 
         ufoLoopSound = AudioClip.Create("UFO Loop", sampleCount, 1, sampleRate, false);
