@@ -378,13 +378,13 @@ public sealed class DeathDrone2D : MonoBehaviour
             TankHealth2D candidate = tanks[i];
             if (candidate == owner || candidate == health || !IsPlayerTarget(candidate)) continue;
             Vector2 candidatePoint = ResolveTargetPoint(candidate);
-            float distance = (candidatePoint - origin).sqrMagnitude;
+            float sqrDistance = (candidatePoint - origin).sqrMagnitude;
             // Comparing squared distances avoids a square root; the range check uses 16 squared,
             // 256.
-            if (distance > FireRange * FireRange || distance >= best || !HasLineOfSight(candidate, candidatePoint)) continue;
+            if (sqrDistance > FireRange * FireRange || sqrDistance >= best || !HasLineOfSight(candidate, candidatePoint)) continue;
             target = candidate;
             targetPoint = candidatePoint;
-            best = distance;
+            best = sqrDistance;
         }
         return target;
     }
@@ -486,10 +486,10 @@ public sealed class DeathDrone2D : MonoBehaviour
         if (tracer != null) return;
         // Reuses a tracer child left on a pooled instance instead of creating a second one.
         var existing = transform.Find("Death Drone Tracer");
-        var obj = existing != null ? existing.gameObject : new GameObject("Death Drone Tracer");
-        obj.transform.SetParent(transform, false);
-        tracer = obj.GetComponent<LineRenderer>();
-        if (tracer == null) tracer = obj.AddComponent<LineRenderer>();
+        var tracerObject = existing != null ? existing.gameObject : new GameObject("Death Drone Tracer");
+        tracerObject.transform.SetParent(transform, false);
+        tracer = tracerObject.GetComponent<LineRenderer>();
+        if (tracer == null) tracer = tracerObject.AddComponent<LineRenderer>();
         tracer.useWorldSpace = true;
         tracer.material = new Material(Shader.Find("Sprites/Default"));
         tracer.startColor = Color.white;
