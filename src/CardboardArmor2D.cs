@@ -53,9 +53,9 @@ public sealed class CardboardArmor2D : MonoBehaviour
     {
         if (armorCollider == null)
         {
-            var obj = new GameObject("Cardboard Armor Hitbox");
-            obj.transform.SetParent(transform, false);
-            armorCollider = obj.AddComponent<BoxCollider2D>();
+            var hitboxObject = new GameObject("Cardboard Armor Hitbox");
+            hitboxObject.transform.SetParent(transform, false);
+            armorCollider = hitboxObject.AddComponent<BoxCollider2D>();
             armorCollider.isTrigger = true;
         }
         var tankCollider = GetComponent<Collider2D>();
@@ -72,9 +72,9 @@ public sealed class CardboardArmor2D : MonoBehaviour
 
         if (outline == null)
         {
-            var obj = new GameObject("Cardboard Armor Outline");
-            obj.transform.SetParent(transform, false);
-            outline = obj.AddComponent<LineRenderer>();
+            var outlineObject = new GameObject("Cardboard Armor Outline");
+            outlineObject.transform.SetParent(transform, false);
+            outline = outlineObject.AddComponent<LineRenderer>();
             outline.useWorldSpace = true;
             outline.loop = false;
             // Must equal the 9 + 8 + 9 points written by UpdateOutline; a different count leaves
