@@ -123,14 +123,14 @@ public class PlayerTrapezoidVisual2D : MonoBehaviour
 
     private static bool PointInTriangle(Vector2 point, Vector2 a, Vector2 b, Vector2 c)
     {
-        float s1 = TriangleSign(a, b, c);
+        float winding = TriangleSign(a, b, c);
         float ab = TriangleSign(point, a, b);
         float bc = TriangleSign(point, b, c);
         float ca = TriangleSign(point, c, a);
 
         // The edge signs are flipped for clockwise triangles, so the test works for either
         // winding.
-        if (s1 < 0f)
+        if (winding < 0f)
         {
             ab = -ab;
             bc = -bc;
