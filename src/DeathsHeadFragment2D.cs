@@ -143,8 +143,7 @@ public sealed class DeathsHeadFragment2D:MonoBehaviour
     {
         // Colliders under a TerrainProjectile2D are ignored, including the splitting parent and
         // other shells.
-        TerrainProjectile2D terrainProjectile=hitCollider.GetComponentInParent<TerrainProjectile2D>();
-        return terrainProjectile!=null;
+        return hitCollider.GetComponentInParent<TerrainProjectile2D>()!=null;
     }
 
     private bool IsTerrainCollider(Collider2D hitCollider)
@@ -317,9 +316,7 @@ public sealed class DeathsHeadImpactQueue2D:MonoBehaviour
 
     private static void DealBlastDamage(ImpactRequest impact)
     {
-        Vector2 position=impact.Position;
-        float radius=impact.ExplosionRadius;
-        int count=Physics2D.OverlapCircle(position,radius,new ContactFilter2D().NoFilter(),blastHitBuffer);
+        int count=Physics2D.OverlapCircle(impact.Position,impact.ExplosionRadius,new ContactFilter2D().NoFilter(),blastHitBuffer);
         damagedTanks.Clear();
         for(int i=0;i<count;i++)
         {
