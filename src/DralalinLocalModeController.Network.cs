@@ -56,12 +56,12 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
             bool preserveLocalGameplayPrediction = ShouldPreserveLocalGameplayPrediction(participant);
             bool wasDead = participant.Health == null || participant.Health.IsDead;
-            bool shouldApplyHp = !preserveLocalGameplayPrediction && !wasDead && states[i].hp > 0;
-            int localCorbomitePurchaseCount = participant.CorbomitePurchaseCount;
-            bool localBailoutCorbomiteActive = participant.BailoutCorbomiteActive;
+            bool shouldApplyTransform = !preserveLocalGameplayPrediction && !wasDead && states[i].hp > 0;
+            int previousCorbomitePurchaseCount = participant.CorbomitePurchaseCount;
+            bool previousBailoutCorbomiteActive = participant.BailoutCorbomiteActive;
 
             participant.IsDisconnected = states[i].disconnected;
-            if (shouldApplyHp)
+            if (shouldApplyTransform)
             {
                 if (!onlineMatchMode || participant.IsLocal || participant.Mover == null || !participant.Mover.IsRemoteHoverNetworkControlled)
                 {
@@ -87,7 +87,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                     StabilizeDeadBody(participant);
                 }
 
-                TriggerCorbomiteFromSyncedDeath(participant, wasDead, localCorbomitePurchaseCount, localBailoutCorbomiteActive);
+                TriggerCorbomiteFromSyncedDeath(participant, wasDead, previousCorbomitePurchaseCount, previousBailoutCorbomiteActive);
             }
 
             if (!preserveLocalGameplayPrediction)
@@ -605,8 +605,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
 
     private int ReadVerticalStep()
     {
-        float v = UiInput.ReadVertical();
-        if (Mathf.Abs(v) < 0.5f)
+        float vertical = UiInput.ReadVertical();
+        if (Mathf.Abs(vertical) < 0.5f)
         {
             verticalAxisInUse = false;
             return 0;
@@ -618,7 +618,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
         }
 
         verticalAxisInUse = true;
-        return v > 0f ? -1 : +1;
+        return vertical > 0f ? -1 : +1;
     }
 
     private int ReadHorizontalStep()
