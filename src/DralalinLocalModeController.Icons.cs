@@ -163,14 +163,14 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             // per unscaled second, so it keeps moving while time is paused.
             float angle = baseAngle + 360f * orbitIndex / orbitCount;
             float radians = angle * Mathf.Deg2Rad;
-            Vector2 outboundPoint = center + new Vector2(Mathf.Cos(radians), Mathf.Sin(radians)) * radius;
-            Rect labelRect = new Rect(outboundPoint.x - 76f, outboundPoint.y - 20f, 152f, 40f);
-            Vector3 pivot = new Vector3(outboundPoint.x, outboundPoint.y, 0f);
+            Vector2 orbitPoint = center + new Vector2(Mathf.Cos(radians), Mathf.Sin(radians)) * radius;
+            Rect labelRect = new Rect(orbitPoint.x - 76f, orbitPoint.y - 20f, 152f, 40f);
+            Vector3 pivot = new Vector3(orbitPoint.x, orbitPoint.y, 0f);
             // Rotating about the label's own orbit point: translate to the pivot, rotate, then
             // translate back. Each label is turned by its orbit angle plus DefaultAimAngle.
-            Matrix4x4 transform = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle + 90f), Vector3.one)
+            Matrix4x4 pivotRotation = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle + 90f), Vector3.one)
                                   * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
-            GUI.matrix = guiMatrix * transform;
+            GUI.matrix = guiMatrix * pivotRotation;
             GUI.Label(labelRect, "WINNER", style);
         }
         GUI.matrix = guiMatrix;
@@ -306,8 +306,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             PlayerCannon2D cannon = participant.Cannon;
             PlayerFieldMover2D mover = participant.Mover;
             PlayerShield2D shield = participant.Shield;
-            bool localHoverCoilActive = participant.HoverCoilActive ||
-                                        (mover != null && mover.IsHoverCoilUnlocked);
+            bool hoverCoilOn = participant.HoverCoilActive ||
+                               (mover != null && mover.IsHoverCoilUnlocked);
 
             states[i] = new HudParticipantState
             {
@@ -330,7 +330,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 deathsHeadAmmo = cannon != null ? cannon.DeathsHeadAmmo : participant.DeathsHeadPurchaseCount,
                 rollingMinesAmmo = cannon != null ? cannon.RollingMinesAmmo : participant.RollingMinesPurchaseCount,
                 weapon = cannon != null ? (int)cannon.EquippedWeapon : (int)PlayerCannon2D.WeaponType.Normal,
-                isJetFiring = mover != null && mover.IsJetFiring && !localHoverCoilActive,
+                isJetFiring = mover != null && mover.IsJetFiring && !hoverCoilOn,
                 jetEnergyNormalized = mover != null ? mover.JetEnergyNormalized : 0f,
                 isShieldHeld = shield != null && shield.IsShieldHeld,
                 shieldEnergyNormalized = shield != null ? shield.ShieldEnergyNormalized : 0f,
@@ -378,8 +378,8 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             // The hover coil counts as active if either the participant flag or the mover unlock
             // is set. The same rule appears in CaptureHudParticipants, so the two must be changed
             // together.
-            bool localHoverCoilActive = participant.HoverCoilActive ||
-                                        (mover != null && mover.IsHoverCoilUnlocked);
+            bool hoverCoilOn = participant.HoverCoilActive ||
+                               (mover != null && mover.IsHoverCoilUnlocked);
             states[stateIndex] = new ParticipantNetworkState
             {
                 id = participant.Id,
@@ -406,7 +406,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 corbomiteAmmo = participant.CorbomitePurchaseCount,
                 bailoutCorbomiteActive = participant.BailoutCorbomiteActive,
                 hoverCoilAmmo = participant.HoverCoilPurchaseCount,
-                hoverCoilActive = localHoverCoilActive,
+                hoverCoilActive = hoverCoilOn,
                 targetCompAmmo = participant.TargetCompPurchaseCount,
                 targetCompActive = participant.TargetCompActive ||
                                    (participant.Cannon != null && participant.Cannon.IsTargetCompUnlocked),
@@ -416,7 +416,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
                 timeBombMySelfActive = participant.TimeBombMySelf != null && participant.TimeBombMySelf.IsActive,
                 timeBombMySelfRemainingSeconds = participant.TimeBombMySelf != null ? participant.TimeBombMySelf.RemainingSeconds : 0f,
                 jetEnergy = battleActive && mover != null ? mover.JetEnergy : participant.JumpJetStoredEnergy,
-                isJetFiring = mover != null && mover.IsJetFiring && !localHoverCoilActive,
+                isJetFiring = mover != null && mover.IsJetFiring && !hoverCoilOn,
                 shieldEnergy = battleActive && participant.Shield != null ? participant.Shield.ShieldEnergy : participant.ShieldStoredEnergy,
                 isShieldHeld = participant.Shield != null && participant.Shield.IsShieldHeld,
                 money = participant.Money,
