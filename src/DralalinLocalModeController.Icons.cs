@@ -167,7 +167,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
             Rect labelRect = new Rect(orbitPoint.x - 76f, orbitPoint.y - 20f, 152f, 40f);
             Vector3 pivot = new Vector3(orbitPoint.x, orbitPoint.y, 0f);
             // Rotating about the label's own orbit point: translate to the pivot, rotate, then
-            // translate back. Each label is turned by its orbit angle plus DefaultAimAngle.
+            // translate back. Each label is turned by its orbit angle plus 90 degrees.
             Matrix4x4 pivotRotation = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle + 90f), Vector3.one)
                                   * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
             GUI.matrix = guiMatrix * pivotRotation;
