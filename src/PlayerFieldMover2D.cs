@@ -1269,8 +1269,8 @@ public class PlayerFieldMover2D : MonoBehaviour
             {
                 // Part of the rise was already used by the diagonal move up to the wall; only the
                 // remainder is applied vertically.
-                float consumedVerticalMovement = stepDisplacement.y - moveDirection.y * safeDistance;
-                TryMoveAirVertical(consumedVerticalMovement);
+                float remainingVerticalMovement = stepDisplacement.y - moveDirection.y * safeDistance;
+                TryMoveAirVertical(remainingVerticalMovement);
                 return false;
             }
             return true;
