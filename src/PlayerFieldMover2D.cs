@@ -771,10 +771,10 @@ public class PlayerFieldMover2D : MonoBehaviour
             float surfaceSlopeAngle = isTiltSpeedReductionActive
                 ? Vector2.Angle(ground.normal, Vector2.up)
                 : 0f;
-            // Example with defaults: 40° of slope gives radialRatio 0.5 and radialMultiplier
+            // Example with defaults: 40° of slope gives slopeRatio 0.5 and slopeSpeedMultiplier
             // lerp(1, 0.25, 0.5) = 0.625.
-            float radialRatio = Mathf.InverseLerp(0f, maxSlopeAngle, surfaceSlopeAngle);
-            float radialMultiplier = Mathf.Lerp(1f, steepestSlopeSpeedMultiplier, radialRatio);
+            float slopeRatio = Mathf.InverseLerp(0f, maxSlopeAngle, surfaceSlopeAngle);
+            float slopeSpeedMultiplier = Mathf.Lerp(1f, steepestSlopeSpeedMultiplier, slopeRatio);
 
             // The tangent always points to +x, so its y sign says which way is uphill. Input with
             // the same sign as tangent.y climbs. Near-flat tangents (|y| ≤ 0.01) never count as
@@ -795,8 +795,8 @@ public class PlayerFieldMover2D : MonoBehaviour
             {
                 // Example continuing 40° uphill: lerp(0.5, 0.125, 0.5) = 0.3125, raised to the
                 // 0.45 floor, so the final multiplier is 0.625 × 0.45 ≈ 0.28 of moveSpeed.
-                float uphillSpeedMultiplierNow = Mathf.Lerp(uphillSpeedMultiplier, uphillSpeedMultiplier * steepestSlopeSpeedMultiplier, radialRatio);
-                radialMultiplier *= Mathf.Max(minUphillSpeedMultiplier, uphillSpeedMultiplierNow);
+                float uphillSpeedMultiplierNow = Mathf.Lerp(uphillSpeedMultiplier, uphillSpeedMultiplier * steepestSlopeSpeedMultiplier, slopeRatio);
+                slopeSpeedMultiplier *= Mathf.Max(minUphillSpeedMultiplier, uphillSpeedMultiplierNow);
             }
 
             // The position is saved before any tentative move so every rejection path can put the
@@ -824,7 +824,7 @@ public class PlayerFieldMover2D : MonoBehaviour
             // Movement follows the ground tangent, so on a slope part of the speed turns into
             // height. Example: moveSpeed 1.025, input 1, multiplier 1, step 0.02 s gives 0.0205
             // units along the surface.
-            Vector2 planarMovement = ground.tangent * (moveInput * moveSpeed * radialMultiplier * Time.fixedDeltaTime);
+            Vector2 planarMovement = ground.tangent * (moveInput * moveSpeed * slopeSpeedMultiplier * Time.fixedDeltaTime);
             transform.position += new Vector3(planarMovement.x, planarMovement.y, 0f);
             ClampHorizontalPosition();
             Physics2D.SyncTransforms();
