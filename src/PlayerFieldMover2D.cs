@@ -1799,7 +1799,7 @@ public class PlayerFieldMover2D : MonoBehaviour
         {
             int overlapCount = bodyCollider.Overlap(new ContactFilter2D().NoFilter(), terrainOverlapResults);
             bool overlappedTerrain = false;
-            Vector2 largestNormal = Vector2.zero;
+            Vector2 weightedNormalSum = Vector2.zero;
             float largestSeparation = 0f;
 
             for (int i = 0; i < overlapCount; i++)
@@ -1827,7 +1827,7 @@ public class PlayerFieldMover2D : MonoBehaviour
                 // Normals are weighted by depth, so the deepest contact dominates the direction.
                 // The move length is the single largest depth rather than the sum, which avoids
                 // overshooting when several colliders overlap.
-                largestNormal += distance.normal * separation;
+                weightedNormalSum += distance.normal * separation;
                 largestSeparation = Mathf.Max(largestSeparation, separation);
                 overlappedTerrain = true;
                 changed = true;
@@ -1838,8 +1838,8 @@ public class PlayerFieldMover2D : MonoBehaviour
                 break;
             }
 
-            Vector2 averageNormal = largestNormal.sqrMagnitude > 0.000001f
-                ? largestNormal.normalized
+            Vector2 averageNormal = weightedNormalSum.sqrMagnitude > 0.000001f
+                ? weightedNormalSum.normalized
                 : Vector2.up;
             averageNormal = AdjustPenetrationSeparationDirection(averageNormal);
             Vector2 separationDisplacement = averageNormal * largestSeparation;
@@ -1924,11 +1924,11 @@ public class PlayerFieldMover2D : MonoBehaviour
             return changed;
         }
 
-        float correctedX = transform.position.x - inputSafeX;
+        float xCorrection = transform.position.x - inputSafeX;
         // Keep the normal result when there was no x correction, when it went against the input,
         // or when the tank is already clear.
-        if (Mathf.Abs(correctedX) <= 0.000001f
-            || Mathf.Sign(correctedX) != Mathf.Sign(moveInput)
+        if (Mathf.Abs(xCorrection) <= 0.000001f
+            || Mathf.Sign(xCorrection) != Mathf.Sign(moveInput)
             || !IsOverlappingTerrain())
         {
             return changed;
