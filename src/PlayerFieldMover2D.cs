@@ -1373,10 +1373,10 @@ public class PlayerFieldMover2D : MonoBehaviour
         Bounds bounds = bodyCollider.bounds;
         // The rays start 45% of the half-width in from each edge, so a ceiling has to be over the
         // middle of the body to block. Overhangs at the edges are left to the wall handling. Inset
-        // stays below the half-width, so minX never passes maxX.
+        // stays below the half-width, so rayMinX never passes rayMaxX.
         float centerInset = Mathf.Max(0f, Mathf.Min(bounds.extents.x * 0.45f, bounds.extents.x - 0.001f));
-        float minX = bounds.min.x + centerInset;
-        float maxX = bounds.max.x - centerInset;
+        float rayMinX = bounds.min.x + centerInset;
+        float rayMaxX = bounds.max.x - centerInset;
         // Rays start just above the collider top, so they never hit the tank's own shape or
         // terrain it already overlaps at its edge.
         float originY = bounds.max.y + Mathf.Max(0.001f, airCollisionPadding);
@@ -1388,7 +1388,7 @@ public class PlayerFieldMover2D : MonoBehaviour
         for (int i = 0; i < rayCount; i++)
         {
             float ratio = rayCount == 1 ? 0.5f : (float)i / (rayCount - 1);
-            Vector2 origin = new Vector2(Mathf.Lerp(minX, maxX, ratio), originY);
+            Vector2 origin = new Vector2(Mathf.Lerp(rayMinX, rayMaxX, ratio), originY);
             int hitCount = Physics2D.Raycast(origin, Vector2.up, contactFilter, terrainCastResults, distance);
             for (int index = 0; index < hitCount; index++)
             {
@@ -2327,12 +2327,12 @@ public class PlayerFieldMover2D : MonoBehaviour
         renderer.sortingOrder = 39;
         renderer.material = new Material(Shader.Find("Sprites/Default"));
 
-        var velocity = jetEffect.velocityOverLifetime;
-        velocity.enabled = true;
-        velocity.space = ParticleSystemSimulationSpace.World;
-        velocity.x = new ParticleSystem.MinMaxCurve(-0.02f, 0.02f);
-        velocity.y = new ParticleSystem.MinMaxCurve(-0.55f, -0.85f);
-        velocity.z = new ParticleSystem.MinMaxCurve(0f, 0f);
+        var velocityOverLifetime = jetEffect.velocityOverLifetime;
+        velocityOverLifetime.enabled = true;
+        velocityOverLifetime.space = ParticleSystemSimulationSpace.World;
+        velocityOverLifetime.x = new ParticleSystem.MinMaxCurve(-0.02f, 0.02f);
+        velocityOverLifetime.y = new ParticleSystem.MinMaxCurve(-0.55f, -0.85f);
+        velocityOverLifetime.z = new ParticleSystem.MinMaxCurve(0f, 0f);
         UpdateJetEffect(0f);
     }
 
