@@ -2037,8 +2037,8 @@ public class PlayerFieldMover2D : MonoBehaviour
     {
         safePosition = transform.position;
         Vector2 currentPosition = transform.position;
-        Vector2 first = preferredDirection.sqrMagnitude > 0.0001f ? preferredDirection.normalized : Vector2.up;
-        Vector2 second = new Vector2(first.y, -first.x).normalized;
+        Vector2 preferred = preferredDirection.sqrMagnitude > 0.0001f ? preferredDirection.normalized : Vector2.up;
+        Vector2 perpendicular = new Vector2(preferred.y, -preferred.x).normalized;
         if (!IsOverlappingTerrain())
         {
             safePosition = currentPosition;
@@ -2055,14 +2055,14 @@ public class PlayerFieldMover2D : MonoBehaviour
             // the recovery distance. With 0.75 and 6 rings, the steps are 0.125 apart.
             Vector2[] candidates =
             {
-                currentPosition + first * distance,
+                currentPosition + preferred * distance,
                 currentPosition + Vector2.up * distance,
-                currentPosition + (first + Vector2.up).normalized * distance,
-                currentPosition + (first - Vector2.up).normalized * distance,
-                currentPosition + second * distance,
-                currentPosition - second * distance,
-                currentPosition + (Vector2.up + second).normalized * distance,
-                currentPosition + (Vector2.up - second).normalized * distance
+                currentPosition + (preferred + Vector2.up).normalized * distance,
+                currentPosition + (preferred - Vector2.up).normalized * distance,
+                currentPosition + perpendicular * distance,
+                currentPosition - perpendicular * distance,
+                currentPosition + (Vector2.up + perpendicular).normalized * distance,
+                currentPosition + (Vector2.up - perpendicular).normalized * distance
             };
 
             // Each candidate is tested by actually moving there and syncing physics. That is why
