@@ -2956,9 +2956,9 @@ public class PlayerFieldMover2D : MonoBehaviour
         for (int i = 0; i < sampleCount; i++)
         {
             float time = i / (float)sampleRate;
-            float attack = Mathf.Clamp01(1f - time / 0.16f);
+            float fadeOut = Mathf.Clamp01(1f - time / 0.16f);
             float frequency = Mathf.Lerp(380f, 720f, time / 0.16f);
-            samples[i] = Mathf.Sin(time * frequency * Mathf.PI * 2f) * 0.24f * attack;
+            samples[i] = Mathf.Sin(time * frequency * Mathf.PI * 2f) * 0.24f * fadeOut;
         }
 
         generatedHoverStartSound = AudioClip.Create("Generated Hover Coil Start", sampleCount, 1, sampleRate, false);
