@@ -2956,8 +2956,8 @@ public class PlayerFieldMover2D : MonoBehaviour
         for (int i = 0; i < sampleCount; i++)
         {
             float time = i / (float)sampleRate;
-            float fadeOut = Mathf.Clamp01(1f - time / 0.16f);
-            float frequency = Mathf.Lerp(380f, 720f, time / 0.16f);
+            float fadeOut = Mathf.Clamp01(1f - time / duration);
+            float frequency = Mathf.Lerp(380f, 720f, time / duration);
             samples[i] = Mathf.Sin(time * frequency * Mathf.PI * 2f) * 0.24f * fadeOut;
         }
 
