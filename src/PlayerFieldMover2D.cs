@@ -1605,8 +1605,7 @@ public class PlayerFieldMover2D : MonoBehaviour
         float maxFrameDistance = Mathf.Max(0.001f, stepAssistMaxFrameDistance);
         // The assist moves at most stepAssistMaxFrameDistance (0.07) per step, so a step is
         // climbed over a few frames rather than snapped up.
-        Vector3 nextPosition = Vector3.MoveTowards(currentPosition, new Vector3(targetPosition.x, targetPosition.y, currentPosition.z), maxFrameDistance);
-        transform.position = nextPosition;
+        transform.position = Vector3.MoveTowards(currentPosition, new Vector3(targetPosition.x, targetPosition.y, currentPosition.z), maxFrameDistance);
         fieldX = transform.position.x;
         hasFieldX = true;
         ClampHorizontalPosition();
