@@ -691,7 +691,7 @@ public sealed partial class DralalinLocalModeController : MonoBehaviour
     {
         if (!onlineMatchMode)
         {
-            return 1f;
+            return BattleDropStartY;
         }
 
         // Online, repeat rounds use their own drop height; offline, tanks always drop from y = 1.
