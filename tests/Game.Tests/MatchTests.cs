@@ -50,7 +50,7 @@ public class MatchTests
         return StandInRuntime.FrameText.Where(line => line.Contains("," + y + ": ") && line != row).Select(line => line.Substring(line.IndexOf(": ") + 2)).First();
     }
 
-    private static object Get(object target, string name) => target.GetType().GetField(name, Any).GetValue(target);
+    internal static object Get(object target, string name) => target.GetType().GetField(name, Any).GetValue(target);
 
     private static void Set(object target, string name, object value) => target.GetType().GetField(name, Any).SetValue(target, value);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Unity.Collections;
 using Unity.Netcode;
@@ -129,7 +128,7 @@ public sealed class SessionTests : IDisposable
 
         Assert.True(Until(() => !guest.activeInHierarchy));
         Assert.Equal(0, guest.GetComponent<TankHealth2D>().CurrentHp);
-        Assert.True(Until(() => Get(controller, "phase").ToString() == "Result", 400));
+        Assert.True(Until(() => MatchTests.Get(controller, "phase").ToString() == "Result", 400));
     }
 
     [Fact]
@@ -203,7 +202,7 @@ public sealed class SessionTests : IDisposable
         Send("State", state);
         Send("Phase", phase);
 
-        Assert.True(Until(() => Get(controller, "phase").ToString() == "Result"));
+        Assert.True(Until(() => MatchTests.Get(controller, "phase").ToString() == "Result"));
         Assert.Equal(75, Tank(GuestId).GetComponent<TankHealth2D>().CurrentHp);
         NetworkState[] states = controller.CaptureNetworkStates();
         Send("State", state);
@@ -307,9 +306,6 @@ public sealed class SessionTests : IDisposable
     }
 
     private static PlayerInputAuthority2D Input(string id) => Tank(id).GetComponent<PlayerInputAuthority2D>();
-
-    private static object Get(object target, string name) =>
-        target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 
     private static void Tap(KeyCode key)
     {

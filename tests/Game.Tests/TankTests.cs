@@ -122,8 +122,7 @@ public class TankTests
         // Armor lets 70% of the 40-point direct hit through. Its outline is open at the bottom.
         dummy.GetComponent<CardboardArmor2D>().SetActiveArmor(true);
         StandInRuntime.Frame();
-        Vector3[] outline = (Vector3[])typeof(LineRenderer).GetField("positions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .GetValue(health.GetComponentsInChildren<LineRenderer>().Single(line => line.name == "Cardboard Armor Outline"));
+        Vector3[] outline = (Vector3[])MatchTests.Get(health.GetComponentsInChildren<LineRenderer>().Single(line => line.name == "Cardboard Armor Outline"), "positions");
         Assert.All(outline.Zip(outline.Skip(1)), segment => Assert.InRange(((Vector2)segment.First - (Vector2)segment.Second).magnitude, 0f, 0.2f));
         AimAt(cannon, dummy.transform.position, 12f);
         MatchTests.Tap(KeyCode.Space);

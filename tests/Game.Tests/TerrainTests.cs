@@ -107,7 +107,7 @@ public class TerrainTests
         // A crater carved while the ground is still sinking stays in the lowered ground.
         float x = HighestSurfaceX(terrain);
         terrain.CarveCircle(new Vector2(x, SurfaceY(terrain, x)), 0.5f);
-        float craterTop = SurfaceY(terrain, x) - Private(terrain, "sinkRenderOffsetY") + Private(terrain, "sinkAnimationToOffsetY");
+        float craterTop = SurfaceY(terrain, x) - (float)MatchTests.Get(terrain, "sinkRenderOffsetY") + (float)MatchTests.Get(terrain, "sinkAnimationToOffsetY");
         float maxShake = 0f;
         for (int i = 0; i < 70; i++)
         {
@@ -124,9 +124,6 @@ public class TerrainTests
         float secondStep = RunUntilTheGroundMoves(terrain, 10f, lowered) - start;
         Assert.InRange(secondStep - firstStep, 8.9f, 9.2f);
     }
-
-    private static float Private(DestructibleTerrain2D terrain, string field) =>
-        (float)typeof(DestructibleTerrain2D).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(terrain);
 
     private static float RunUntilTheGroundMoves(DestructibleTerrain2D terrain, float seconds, float surfaceY)
     {
